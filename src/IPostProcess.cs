@@ -1,9 +1,7 @@
-using Sm.Core;
-using Sm.Core.UserSessionParameters;
-using Sm.Objects;
-using Sm.Objects.Blanks;
-using Sm.Server;
-using Sm.Server.Database;
+using Britevex.Core;
+using Britevex.Objects;
+using Britevex.Server;
+using Britevex.Server.Database;
 
 namespace Britevex.Post
 {

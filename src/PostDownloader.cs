@@ -7,12 +7,11 @@ using System.Text;
 
 using Oracle.ManagedDataAccess.Client;
 
-using Sm.Core;
-using Sm.Core.UserSessionParameters;
-using Sm.Objects;
+using Britevex.Core;
+using Britevex.Objects;
 using Britevex.Post.Connection;
-using Sm.Server;
-using Sm.Server.Database;
+using Britevex.Server;
+using Britevex.Server.Database;
 
 namespace Britevex.Post
 {
@@ -204,7 +203,7 @@ namespace Britevex.Post
 						// and is not registered.
 						if (transFlags != PostAction.remove && !WriteObject(row, objectFormatter)) {
 							if (postReply != null) {
-								var id = new SupermagObject(row.OBJTYPE, row.OBJID);
+								var id = new ZentemexObject(row.OBJTYPE, row.OBJID);
 								// Thrown and caught at once so the error goes through the usual
 								// logging and reaches the reply as a real exception.
 								try {
@@ -217,7 +216,7 @@ namespace Britevex.Post
 							}
 							continue;
 						}
-						writer.RegisterObject(new SupermagObject(row.OBJTYPE, row.OBJID),
+						writer.RegisterObject(new ZentemexObject(row.OBJTYPE, row.OBJID),
 							new PostInfo(-1,
 								row.PARAMINT,
 								row.PARAMSTR,
@@ -230,7 +229,7 @@ namespace Britevex.Post
 						// With a reply client, a failing object is logged and skipped and the
 						// package goes on. Without one, the whole package fails.
 						if (postReply != null) {
-							var id = new SupermagObject(row.OBJTYPE, row.OBJID);
+							var id = new ZentemexObject(row.OBJTYPE, row.OBJID);
 							try {
 								throw new BaseException(string.Format("Ошибка записи объекта «{0}» в виртуальный пакет", id.ToString()), ex);
 							}
@@ -248,7 +247,7 @@ namespace Britevex.Post
 
 		private bool WriteObject(DownloadDataset.SMPostQueueRow row, PostObjectV30Formatter formatter)
 		{
-			using (var postObject = new PostObject(Factory, new SupermagObject(row.OBJTYPE, row.OBJID))) {
+			using (var postObject = new PostObject(Factory, new ZentemexObject(row.OBJTYPE, row.OBJID))) {
 				var adapter = PostObjectAdapterFactory.CreateAdapter(Factory, postObject);
 				postObject.Info.QueueId = row.ENQSEQ;
 				postObject.Info.ParamInt = row.PARAMINT;

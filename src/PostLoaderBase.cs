@@ -5,6 +5,7 @@ using Britevex.Server;
 using Britevex.Server.Database;
 using Oracle.ManagedDataAccess.Client;
 using Britevex.Post.Connection;
+using Britevex.Objects;
 
 namespace Britevex.Post
 {

@@ -6,11 +6,11 @@ using System.IO;
 using System.Text;
 
 using Oracle.ManagedDataAccess.Client;
-using Sm.Core;
-using Sm.Objects;
+using Britevex.Core;
+using Britevex.Objects;
 using Britevex.Post;
-using Sm.Server;
-using Sm.Server.Database;
+using Britevex.Server;
+using Britevex.Server.Database;
 
 namespace Britevex.Post
 {
@@ -224,7 +224,7 @@ namespace Britevex.Post
 						// Identifiers are sent in packs of at most 4096 per query. For example,
 						// 10000 ids become three selects of 4096, 4096 and 1808, and the row
 						// counts are summed.
-						Sm.Core.ServiceFunc.PackAction(objectIds, 4096,
+						Britevex.Core.ServiceFunc.PackAction(objectIds, 4096,
 							delegate(ICollection<string> pack) {
 								adapter.SelectCommand = GetSelectGroupCommand(connection, table, pack);
 								recordCount += OracleRunner.Fill(adapter, post.Content.Tables[table.Name]);

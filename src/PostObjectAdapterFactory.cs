@@ -1,4 +1,5 @@
 using System;
+using Britevex.Objects;
 
 namespace Britevex.Post
 {

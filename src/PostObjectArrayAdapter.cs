@@ -4,6 +4,7 @@ using Britevex.Core;
 using Britevex.Objects;
 using Britevex.Server.Database;
 using Oracle.ManagedDataAccess.Client;
+using Britevex.Server;
 
 namespace Britevex.Post
 {

@@ -1,8 +1,8 @@
 using System.Data;
 using Oracle.ManagedDataAccess.Client;
-using Sm.Core;
-using Sm.Core.Util;
-using Sm.Server.Database;
+using Britevex.Core;
+using Britevex.Server.Database;
+using Britevex.Objects;
 
 namespace Britevex.Post
 {

@@ -1,8 +1,8 @@
 using System;
-using Sm.Core;
-using Sm.Objects;
-using Sm.Server.Database;
-using Sm.Server;
+using Britevex.Core;
+using Britevex.Objects;
+using Britevex.Server.Database;
+using Britevex.Server;
 using Oracle.ManagedDataAccess.Client;
 
 namespace Britevex.Post

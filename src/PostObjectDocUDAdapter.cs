@@ -2,6 +2,7 @@ using System.Data;
 
 using Britevex.Core;
 using Britevex.Server.Database;
+using Britevex.Objects;
 
 namespace Britevex.Post
 {

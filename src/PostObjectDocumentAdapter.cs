@@ -10,6 +10,7 @@ using Oracle.ManagedDataAccess.Client;
 
 using Britevex.Core;
 using Britevex.Server.Database;
+using Britevex.Objects;
 
 namespace Britevex.Post
 {

@@ -2,9 +2,9 @@ using System;
 using System.Data;
 using System.Text;
 using Oracle.ManagedDataAccess.Client;
-using Sm.Core;
-using Sm.Core.Util;
-using Sm.Server.Database;
+using Britevex.Core;
+using Britevex.Server.Database;
+using Britevex.Objects;
 
 namespace Britevex.Post
 {

@@ -4,12 +4,10 @@ using System.Data;
 using System.Globalization;
 using System.Text;
 using Oracle.ManagedDataAccess.Client;
-using Sm.Core;
-using Sm.Core.Util;
-using Sm.Data;
-using Sm.Objects;
-using Sm.Server;
-using Sm.Server.Database;
+using Britevex.Core;
+using Britevex.Objects;
+using Britevex.Server;
+using Britevex.Server.Database;
 
 namespace Britevex.Post
 {

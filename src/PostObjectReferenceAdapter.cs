@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Sm.Core;
-using Sm.Server.Database;
-using Sm.Server;
+using Britevex.Core;
+using Britevex.Server.Database;
+using Britevex.Server;
+using Britevex.Objects;
 
 namespace Britevex.Post
 {

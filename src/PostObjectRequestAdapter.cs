@@ -1,8 +1,9 @@
 using System;
 using System.Data;
-using Sm.Core;
-using Sm.Server.Database;
+using Britevex.Core;
+using Britevex.Server.Database;
 using Oracle.ManagedDataAccess.Client;
+using Britevex.Objects;
 
 namespace Britevex.Post
 {

@@ -5,11 +5,10 @@ using System.Text;
 using System.Data;
 using Oracle.ManagedDataAccess.Client;
 using Oracle.ManagedDataAccess.Types;
-using Sm.Core;
-using Sm.Interfaces;
-using Sm.Objects;
-using Sm.Server;
-using Sm.Server.Database;
+using Britevex.Core;
+using Britevex.Objects;
+using Britevex.Server;
+using Britevex.Server.Database;
 
 namespace Britevex.Post
 {
@@ -103,7 +102,7 @@ namespace Britevex.Post
 
 			protected string ComputeDataHash(string objectType, string objectId)
 			{
-				SupermagObject id = new SupermagObject(objectType, objectId);
+				ZentemexObject id = new ZentemexObject(objectType, objectId);
 				using (PostObject post = new PostObject(Factory, id))
 				{
 					ReadPostObject(post);
@@ -113,7 +112,7 @@ namespace Britevex.Post
 
 			protected bool IsObjectExists(string objectType, string objectId)
 			{
-				SupermagObject id = new SupermagObject(objectType, objectId);
+				ZentemexObject id = new ZentemexObject(objectType, objectId);
 				using (PostObject post = new PostObject(Factory, id))
 				{
 					return ReadPostObject(post);
@@ -202,7 +201,7 @@ namespace Britevex.Post
 				}
 			}
 
-			protected void WriteSynchroResult(SupermagObject id, string processType, int processId, PostSynchroCompare result)
+			protected void WriteSynchroResult(ZentemexObject id, string processType, int processId, PostSynchroCompare result)
 			{
 				string updateCommandText = "Update Supermag.SMPostSynchroItems set Result=:pResult where ProcessID=:pSynchroID and ProcessType=:pProcessType and ObjID=:pObjID";
 				using (OracleSafeCommand updateCommand = Connection.CreateCommand(updateCommandText))
@@ -512,7 +511,7 @@ namespace Britevex.Post
 				PostObjectAdapter.FindRow finder = new PostObjectAdapter.FindRow(originalHashTable);
 				foreach (DataRow newRow in newHashTable.Rows)
 				{
-					SupermagObject id = new SupermagObject(synchroHeader.ObjectType, newRow["ObjID"].ToString());
+					ZentemexObject id = new ZentemexObject(synchroHeader.ObjectType, newRow["ObjID"].ToString());
 					DataRow objectRow = finder.Find(newRow);
 					if (objectRow == null)
 						WriteSynchroResult(id, "SYCP", synchroHeader.ProcessId, PostSynchroCompare.Miss);
@@ -524,7 +523,7 @@ namespace Britevex.Post
 				PostObjectAdapter.FindRow rowFinder = new PostObjectAdapter.FindRow(newHashTable);
 				foreach (DataRow objectRow in originalHashTable.Rows)
 				{
-					SupermagObject id = new SupermagObject(synchroHeader.ObjectType, objectRow["ObjID"].ToString());
+					ZentemexObject id = new ZentemexObject(synchroHeader.ObjectType, objectRow["ObjID"].ToString());
 					DataRow newRow = rowFinder.Find(objectRow);
 					if (newRow == null)
 						WriteSynchroResult(id, "SYCP", synchroHeader.ProcessId, PostSynchroCompare.Exist);
@@ -587,7 +586,7 @@ namespace Britevex.Post
 				ClearPostObjectHash();
 			}
 
-			public void WriteStamp(SynchroHeader synchroHeader, SupermagObject id, PostSynchroCompare result)
+			public void WriteStamp(SynchroHeader synchroHeader, ZentemexObject id, PostSynchroCompare result)
 			{
 				CheckSynchroSignature("SYT", synchroHeader.Signature);
 				CheckProcess(synchroHeader, "SYT");
@@ -685,7 +684,7 @@ namespace Britevex.Post
 				{
 					try
 					{
-						SupermagObject delId = new SupermagObject(synchroHeader.ObjectType, deletingObjectIds[i]);
+						ZentemexObject delId = new ZentemexObject(synchroHeader.ObjectType, deletingObjectIds[i]);
 						using (PostObject delPost = new PostObject(Factory, delId))
 						{
 							delPost.Info.Action = PostAction.Delete;
@@ -873,7 +872,7 @@ namespace Britevex.Post
 					{
 						if (receivedObjectIds.ContainsKey(objectIds[i]))
 							continue;
-						SupermagObject id = new SupermagObject(synchroHeader.ObjectType, objectIds[i]);
+						ZentemexObject id = new ZentemexObject(synchroHeader.ObjectType, objectIds[i]);
 						using (PostObject post = new PostObject(Factory, id))
 						{
 							post.Info.Action = PostAction.Delete;
@@ -898,7 +897,7 @@ namespace Britevex.Post
 					throw new BaseException("Ошибка удаления объектов, отсутствующих в удалённой БД", firstException);
 			}
 
-			private void WritePostQueueLink(SupermagObject delId, decimal queueId)
+			private void WritePostQueueLink(ZentemexObject delId, decimal queueId)
 			{
 				string insertCommand = String.Format(CultureInfo.InvariantCulture, "Insert into Supermag.SMPostQueueLink(EnqSeq,ObjType,ObjID) values({0},{1},{2})",
 					Safe.ToSqlNumber(queueId),
@@ -973,7 +972,7 @@ namespace Britevex.Post
 				FillPostObjectHashByQueue(queueId);
 			}
 
-			public void WriteStamp(SynchroHeader synchroHeader, SupermagObject id, PostSynchroCompare result)
+			public void WriteStamp(SynchroHeader synchroHeader, ZentemexObject id, PostSynchroCompare result)
 			{
 				CheckSynchroSignature("SYTF", synchroHeader.Signature);
 				CheckProcess(synchroHeader, "SYTF");
@@ -1032,7 +1031,7 @@ namespace Britevex.Post
 						// object matching the condition is deleted locally.
 						if (synchroObjectIds.ContainsKey(deletingObjectIds[i]))
 							continue;
-						SupermagObject delId = new SupermagObject(synchroHeader.ObjectType, deletingObjectIds[i]);
+						ZentemexObject delId = new ZentemexObject(synchroHeader.ObjectType, deletingObjectIds[i]);
 						using (PostObject delPost = new PostObject(Factory, delId))
 						{
 							delPost.Info.Action = PostAction.Delete;
@@ -1463,7 +1462,7 @@ namespace Britevex.Post
 
 		private void CheckSynchroType(OracleTransConn connection, PostObject post)
 		{
-			SupermagObject id = post.Id;
+			ZentemexObject id = post.Id;
 			if (id.ObjectType != "SY")
 				throw new InternalException("Адаптер синхронизации баз вызван для объекта " + post.Id.ToString());
 			string objectType = GetKeyValueFromID(0);

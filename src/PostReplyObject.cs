@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using Britevex.Post;
 using Britevex.Core;
+using Britevex.Objects;
 
 
 namespace Britevex.Post

@@ -10,6 +10,7 @@ using Britevex.Core;
 using Britevex.Objects;
 using Britevex.Post.Connection;
 using Britevex.Server.Database;
+using Britevex.Server;
 
 namespace Britevex.Post
 {

@@ -3,10 +3,11 @@ using System.Reflection;
 using System.IO;
 using System.Text;
 using Oracle.ManagedDataAccess.Client;
-using Sm.Core;
-using Sm.Objects;
+using Britevex.Core;
+using Britevex.Objects;
 using Britevex.Post.Connection;
-using Sm.Server.Database;
+using Britevex.Server.Database;
+using Britevex.Server;
 
 namespace Britevex.Post
 {
@@ -32,7 +33,7 @@ namespace Britevex.Post
 			this._connection = connection;
 		}
 		protected OracleTransConn Connection { get { return this._connection; } }
-		public void HandleException(Exception x, SupermagObject id, PostInfo postInfo)
+		public void HandleException(Exception x, ZentemexObject id, PostInfo postInfo)
 		{
 			// The object is recorded as failed before the error is logged and counted, so it
 			// appears in SMPostInLog even when this call throws.
@@ -52,7 +53,7 @@ namespace Britevex.Post
 		/// </summary>
 		/// <param name="id">Идентификатор объекта</param>
 		/// <param name="success">true - объект принят, false - нет</param>
-		public virtual void LogObject(SupermagObject id, bool success)
+		public virtual void LogObject(ZentemexObject id, bool success)
 		{
 			// Without logging enabled or an attached connection, nothing is written.
 			if (!this._logging || this.Connection == null)
@@ -90,12 +91,12 @@ namespace Britevex.Post
 		/// <param name="id">Объект</param>
 		/// <param name="postInfo">Почтовая информация об объекте</param>
 		/// <param name="x">Возникшая ошибка</param>
-		public virtual void LogUploadException(SupermagObject id, PostInfo postInfo, Exception x)
+		public virtual void LogUploadException(ZentemexObject id, PostInfo postInfo, Exception x)
 		{
 			this.LogUploadException(id, postInfo, x, this._vpName, this._postReply);
 		}
 
-		private void LogUploadException(SupermagObject id, PostInfo postInfo, Exception x, string packName, IPostReplyClient postReply)
+		private void LogUploadException(ZentemexObject id, PostInfo postInfo, Exception x, string packName, IPostReplyClient postReply)
 		{
 			BaseException lx;
 			// An empty object type means the error belongs to the package as a whole, not to one

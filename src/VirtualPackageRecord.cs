@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
-using Sm.Core;
-using Sm.Server.Database;
+using Britevex.Core;
+using Britevex.Server.Database;
 
 namespace Britevex.Post
 {

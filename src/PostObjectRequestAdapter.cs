@@ -49,6 +49,7 @@ namespace Britevex.Post
 						if (Owner.Info.Commentary.Length == 0)
 						{
 							procName = "Supermag.SMPostForward";
+							oCMD.CommandText = procName;
 							oCMD.Parameters.Clear();
 							oCMD.Parameters.Add("srcDb", OracleDbType.Decimal).Value = (decimal)Owner.Info.SourceDBId;
 							oCMD.Parameters.Add("oType", OracleDbType.Varchar2).Value = Owner.Id.ObjectType;

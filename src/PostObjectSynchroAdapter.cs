@@ -96,6 +96,9 @@ namespace Britevex.Post
 			protected void FillObjectHash(string objectType, string objectId)
 			{
 				string hash = ComputeDataHash(objectType, objectId);
+				// A missing object gets no row: the other side reads it as missing here.
+				if (hash == null)
+					return;
 				string sqlCommand = String.Format("Insert into Supermag.TTPostObjHash(ObjID, DataHash) values({0},{1})", Safe.ToSqlString(objectId), Safe.ToSqlString(hash));
 				OracleRunner.ExecuteNonQuery(sqlCommand, Connection);
 			}
@@ -105,7 +108,8 @@ namespace Britevex.Post
 				ZentemexObject id = new ZentemexObject(objectType, objectId);
 				using (PostObject post = new PostObject(Factory, id))
 				{
-					ReadPostObject(post);
+					if (!ReadPostObject(post))
+						return null;
 					return ComputeDataHash(post);
 				}
 			}
@@ -1499,16 +1503,10 @@ namespace Britevex.Post
 			switch (signatureType)
 			{
 				case "SYT":
-					// A stamp counts only when the signature matches the answer type, so SYT needs
-					// 5544 and SYTF needs 5566.
-					if (paramInt != 5544)
-						break;
 					SynchroProcessSYT processSYTstamp = new SynchroProcessSYT(transaction, factory);
 					processSYTstamp.WriteStamp(synchroHeader, postObject.Id, result);
 					break;
 				case "SYTF":
-					if (paramInt != 5566)
-						break;
 					SynchroProcessSYTF processSYTFstamp = new SynchroProcessSYTF(transaction, factory);
 					processSYTFstamp.WriteStamp(synchroHeader, postObject.Id, result);
 					break;

@@ -131,7 +131,8 @@ namespace Oracle.ManagedDataAccess.Client
                 if (t.Count > 0 && t[t.Count - 1].Is("end"))
                     t.RemoveAt(t.Count - 1);
             }
-            return Split(t, 0, t.Count, x => x.Text == ";").Where(s => s.Count > 0 && !(s.Count == 1 && s[0].Is("null"))).ToList();
+            var statements = block ? Split(t, 0, t.Count, x => x.Text == ";") : new List<List<Token>> { t };
+            return statements.Where(s => s.Count > 0 && !(s.Count == 1 && s[0].Is("null"))).ToList();
         }
 
         // A block statement such as Owner.Pkg.Proc('X', 1, null): the name and each argument's tokens.

@@ -13,7 +13,6 @@ namespace Britevex.Post.Connection
         IOracleDatabase Initialize(string databaseName, string userName, string password, int processHandle,
             int targetSMPostLocation, ISmPostSessionParams sessionParameters);
         void Initialize(IOracleDatabase connection, int targetSMPostLocation, ISmPostSessionParams sessionParameters);
-        [CLSCompliant(false)]
         void CreateVirtualPackage(int virtualPackageId, IPostReplyClient postReply, ShowProgress progress);
         void CreateVirtualPackage(VirtualPackageRecord virtualPackRecord, IVirtualPackageWriter writer,
             IPostReplyClient postReply, ShowProgress progress);
@@ -29,7 +28,6 @@ namespace Britevex.Post.Connection
         IOracleDatabase Initialize(string databaseName, string userName, string password, int processHandle,
             int sourceSMPostLocation, ISmPostSessionParams sessionParameters);
         void Initialize(IOracleDatabase connection, int sourceSMPostLocation, ISmPostSessionParams sessionParameters);
-        [CLSCompliant(false)]
         void UploadVirtualPackage(string fullName, IPostReplyClient postReply, ShowProgress progress,
             bool postReplySuccess = false, IUploadExceptionHandler xHandler = null);
         void UploadVirtualPackage(IVirtualPackageReader reader, IPostReplyClient postReply, ShowProgress progress,

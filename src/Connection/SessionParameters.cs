@@ -31,8 +31,6 @@ namespace Britevex.Post.Connection
 
         public PostSessionParameterWrapper(ISmPostSessionParams parameters)
         {
-            if (parameters == null)
-                throw new ArgumentNullException("parameters");
             this.parameters = parameters;
         }
 

@@ -19,8 +19,6 @@ namespace Britevex.Objects
 
 		public PostObject(PostObjectSchemeFactory factory, ZentemexObject id)
 		{
-			if (factory == null)
-				throw new ArgumentNullException("factory");
 			this.id = id;
 			scheme = factory.GetScheme(id.ObjectType);
 			realScheme = scheme;
@@ -38,12 +36,7 @@ namespace Britevex.Objects
 		public PostInfo Info
 		{
 			get { return info; }
-			set
-			{
-				if (value == null)
-					throw new ArgumentNullException("value");
-				info = value;
-			}
+			set { info = value; }
 		}
 
 		/// <summary>
@@ -60,12 +53,7 @@ namespace Britevex.Objects
 		public PostObjectScheme RealScheme
 		{
 			get { return realScheme; }
-			set
-			{
-				if (value == null)
-					throw new ArgumentNullException("value");
-				realScheme = value;
-			}
+			set { realScheme = value; }
 		}
 
 		/// <summary>

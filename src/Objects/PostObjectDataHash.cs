@@ -17,8 +17,6 @@ namespace Britevex.Objects
 
 		public PostObjectDataHash(PostObject post)
 		{
-			if (post == null)
-				throw new ArgumentNullException("post");
 			hash = Compute(post.Content);
 		}
 

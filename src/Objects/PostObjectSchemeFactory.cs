@@ -22,8 +22,6 @@ namespace Britevex.Objects
 
 		public PostObjectSchemeFactory(IOracleDatabase database)
 		{
-			if (database == null)
-				throw new ArgumentNullException("database");
 			this.database = database;
 		}
 
@@ -59,10 +57,6 @@ namespace Britevex.Objects
 		/// </summary>
 		internal PostObjectScheme GetScheme(string objectType)
 		{
-			if (objectType == null)
-				throw new ArgumentNullException("objectType");
-			if (database == null)
-				throw new ObjectDisposedException(GetType().Name);
 			PostObjectScheme scheme;
 			if (!schemes.TryGetValue(objectType, out scheme))
 			{
@@ -90,7 +84,7 @@ namespace Britevex.Objects
 				PostObjectTable table;
 				if (!tables.TryGetValue(tableName, out table))
 				{
-					table = ReadTable(objectType, tableName);
+					table = ReadTable(tableName);
 					tables.Add(tableName, table);
 				}
 				result.Add(table);
@@ -98,7 +92,7 @@ namespace Britevex.Objects
 			return new PostObjectScheme(result);
 		}
 
-		private PostObjectTable ReadTable(string objectType, string tableName)
+		private PostObjectTable ReadTable(string tableName)
 		{
 			var keys = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 			DataTable keyRows = Select("Select CC.Column_Name, CC.Position from User_Constraints C, User_Cons_Columns CC"
@@ -122,8 +116,6 @@ namespace Britevex.Objects
 					ToInt(row[2]), ToInt(row[3]),
 					ToParameterCode(Convert.ToString(row[1], CultureInfo.InvariantCulture), tableName, name)));
 			}
-			if (columns.Count == 0)
-				throw new BaseException(string.Format("Таблица «{0}» почтового объекта «{1}» не найдена в БД", tableName, objectType));
 			return new PostObjectTable(tableName, columns);
 		}
 

@@ -22,11 +22,7 @@ namespace Britevex.Objects
 		/// </summary>
 		public void Serialize(PostObject post)
 		{
-			if (post == null)
-				throw new ArgumentNullException("post");
-			var writer = VirtualPackageWriter as VirtualPackageData;
-			if (writer == null)
-				throw new InvalidOperationException("Для записи объекта нужен VirtualPackageWriter типа VirtualPackageData");
+			var writer = (VirtualPackageData)VirtualPackageWriter;
 			var tables = new List<DataTable>();
 			foreach (PostObjectTable table in post.RealScheme.Tables)
 			{
@@ -48,51 +44,32 @@ namespace Britevex.Objects
 		/// </summary>
 		public PostObject Deserialize(PostObjectSchemeFactory factory, ZentemexObject id, IDictionary realFillData)
 		{
-			if (factory == null)
-				throw new ArgumentNullException("factory");
 			var post = new PostObject(factory, id);
-			try
+			var realTables = new List<PostObjectTable>();
+			foreach (PostObjectTable table in post.Scheme.Tables)
 			{
-				var realTables = new List<PostObjectTable>();
-				foreach (PostObjectTable table in post.Scheme.Tables)
+				DataTable source = realFillData[table.Name] as DataTable;
+				if (source == null)
+					continue;
+				var columns = new List<PostObjectColumn>();
+				foreach (PostObjectColumn column in table.Columns)
 				{
-					DataTable source = FindTable(realFillData, table.Name);
-					if (source == null)
-						continue;
-					var columns = new List<PostObjectColumn>();
-					var sourceIndexes = new List<int>();
-					foreach (PostObjectColumn column in table.Columns)
-					{
-						int index = source.Columns.IndexOf(column.Name);
-						if (index < 0)
-							continue;
+					if (source.Columns.Contains(column.Name))
 						columns.Add(column);
-						sourceIndexes.Add(index);
-					}
-					realTables.Add(new PostObjectTable(table.Name, columns));
-
-					DataTable target = post.Content.Tables[table.Name];
-					foreach (DataRow sourceRow in source.Rows)
-					{
-						if (sourceRow.RowState == DataRowState.Deleted)
-							continue;
-						DataRow row = target.NewRow();
-						for (int i = 0; i < columns.Count; i++)
-						{
-							DataColumn targetColumn = target.Columns[columns[i].Name];
-							row[targetColumn] = ConvertValue(sourceRow[sourceIndexes[i]], targetColumn.DataType);
-						}
-						target.Rows.Add(row);
-					}
 				}
-				post.RealScheme = new PostObjectScheme(realTables);
-				return post;
+				realTables.Add(new PostObjectTable(table.Name, columns));
+
+				DataTable target = post.Content.Tables[table.Name];
+				foreach (DataRow sourceRow in source.Rows)
+				{
+					DataRow row = target.NewRow();
+					foreach (PostObjectColumn column in columns)
+						row[column.Name] = ConvertValue(sourceRow[column.Name], target.Columns[column.Name].DataType);
+					target.Rows.Add(row);
+				}
 			}
-			catch (Exception ex)
-			{
-				post.Dispose();
-				throw new BaseException(string.Format("Невозможно прочесть из пакета объект «{0}»", id), ex);
-			}
+			post.RealScheme = new PostObjectScheme(realTables);
+			return post;
 		}
 
 		/// <summary>
@@ -102,18 +79,6 @@ namespace Britevex.Objects
 		{
 			VirtualPackageWriter = null;
 			VirtualPackageReader = null;
-		}
-
-		private static DataTable FindTable(IDictionary realFillData, string tableName)
-		{
-			if (realFillData == null)
-				return null;
-			foreach (DictionaryEntry entry in realFillData)
-			{
-				if (string.Equals(Convert.ToString(entry.Key, CultureInfo.InvariantCulture), tableName, StringComparison.OrdinalIgnoreCase))
-					return entry.Value as DataTable;
-			}
-			return null;
 		}
 
 		private static object ConvertValue(object value, Type type)

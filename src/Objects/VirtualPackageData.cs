@@ -104,7 +104,6 @@ namespace Britevex.Objects
 		private const string DateFormat = "yyyy-MM-ddTHH:mm:ss.FFFFFFF";
 
 		private XmlWriter writer;
-		private bool used;
 		private readonly Dictionary<ZentemexObject, IList<DataTable>> pending = new Dictionary<ZentemexObject, IList<DataTable>>();
 		private VirtualPackageHeader header;
 		private List<PostObjectInfo> objects;
@@ -124,7 +123,6 @@ namespace Britevex.Objects
 		public void Create(string fileName, DateTime created, string packageVersion, string dbaseVersion,
 			int virtualPackageId, string dbaseGuid)
 		{
-			StartUse();
 			var settings = new XmlWriterSettings();
 			settings.Encoding = new UTF8Encoding(false);
 			settings.Indent = true;
@@ -143,10 +141,6 @@ namespace Britevex.Objects
 
 		public void RegisterObject(ZentemexObject id, PostInfo info)
 		{
-			if (info == null)
-				throw new ArgumentNullException("info");
-			if (writer == null)
-				throw new InvalidOperationException("Виртуальный пакет не создан");
 			writer.WriteStartElement("Object");
 			WriteString("Type", id.ObjectType);
 			WriteString("Id", id.ObjectId);
@@ -184,8 +178,6 @@ namespace Britevex.Objects
 		/// </summary>
 		internal void SetContent(ZentemexObject id, IList<DataTable> tables)
 		{
-			if (writer == null)
-				throw new InvalidOperationException("Виртуальный пакет не создан");
 			pending[id] = tables;
 		}
 
@@ -234,56 +226,27 @@ namespace Britevex.Objects
 
 		public void Open(string fileName, int sourceDbId, bool overrideSourceDbId)
 		{
-			StartUse();
 			objects = new List<PostObjectInfo>();
-			var settings = new XmlReaderSettings();
-			settings.IgnoreComments = true;
-			settings.IgnoreProcessingInstructions = true;
-			settings.DtdProcessing = DtdProcessing.Prohibit;
-			try
+			using (XmlReader xml = XmlReader.Create(fileName))
 			{
-				using (XmlReader xml = XmlReader.Create(fileName, settings))
+				xml.MoveToContent();
+				header = new VirtualPackageHeader(ReadString(xml, "PackageVersion"),
+					XmlConvert.ToInt32(xml.GetAttribute("VirtualPackageId")), ReadString(xml, "DbaseGuid"));
+				ReadChildren(xml, delegate
 				{
-					xml.MoveToContent();
-					if (xml.NodeType != XmlNodeType.Element || xml.LocalName != "VirtualPackage")
-						throw new FormatException("Нет элемента VirtualPackage");
-					header = new VirtualPackageHeader(ReadString(xml, "PackageVersion"),
-						XmlConvert.ToInt32(Required(xml, "VirtualPackageId")), ReadString(xml, "DbaseGuid"));
-					ReadChildren(xml, delegate
-					{
-						if (xml.LocalName == "Object")
-							objects.Add(ReadObject(xml, sourceDbId, overrideSourceDbId));
-						else
-							xml.Skip();
-					});
-				}
-			}
-			catch (Exception ex) when (ex is XmlException || ex is FormatException || ex is OverflowException)
-			{
-				header = null;
-				objects = null;
-				throw new BaseException(string.Format("Файл виртуального пакета «{0}» повреждён", fileName), ex);
+					objects.Add(ReadObject(xml, sourceDbId, overrideSourceDbId));
+				});
 			}
 		}
 
 		public VirtualPackageHeader HeaderData
 		{
-			get
-			{
-				if (header == null)
-					throw new InvalidOperationException("Виртуальный пакет не открыт");
-				return header;
-			}
+			get { return header; }
 		}
 
 		public ICollection Objects
 		{
-			get
-			{
-				if (objects == null)
-					throw new InvalidOperationException("Виртуальный пакет не открыт");
-				return objects;
-			}
+			get { return objects; }
 		}
 
 		private static PostObjectInfo ReadObject(XmlReader xml, int sourceDbId, bool overrideSourceDbId)
@@ -291,23 +254,18 @@ namespace Britevex.Objects
 			var id = new ZentemexObject(ReadString(xml, "Type") ?? "", ReadString(xml, "Id") ?? "");
 			string version = xml.GetAttribute("ObjectVersion");
 			var info = new PostInfo(
-				overrideSourceDbId ? sourceDbId : XmlConvert.ToInt32(Required(xml, "SourceDBId")),
-				XmlConvert.ToInt32(Required(xml, "ParamInt")),
+				overrideSourceDbId ? sourceDbId : XmlConvert.ToInt32(xml.GetAttribute("SourceDBId")),
+				XmlConvert.ToInt32(xml.GetAttribute("ParamInt")),
 				ReadString(xml, "ParamStr"),
-				(PostAction)XmlConvert.ToInt32(Required(xml, "Action")),
+				(PostAction)XmlConvert.ToInt32(xml.GetAttribute("Action")),
 				ReadString(xml, "Commentary"),
 				version == null ? (DateTime?)null : ParseDate(version),
-				decimal.Parse(Required(xml, "QueueId"), NumberStyles.Number, CultureInfo.InvariantCulture));
+				decimal.Parse(xml.GetAttribute("QueueId"), NumberStyles.Number, CultureInfo.InvariantCulture));
 			var tables = new OrderedDictionary(StringComparer.OrdinalIgnoreCase);
 			ReadChildren(xml, delegate
 			{
-				if (xml.LocalName == "Table")
-				{
-					DataTable table = ReadTable(xml);
-					tables[table.TableName] = table;
-				}
-				else
-					xml.Skip();
+				DataTable table = ReadTable(xml);
+				tables[table.TableName] = table;
 			});
 			return new PostObjectInfo(id, info, tables);
 		}
@@ -320,10 +278,10 @@ namespace Britevex.Objects
 			{
 				if (xml.LocalName == "Column")
 				{
-					table.Columns.Add(ReadString(xml, "Name"), ClrType(Required(xml, "Type")));
+					table.Columns.Add(ReadString(xml, "Name"), ClrType(xml.GetAttribute("Type")));
 					xml.Skip();
 				}
-				else if (xml.LocalName == "Row")
+				else
 				{
 					var values = new List<object>(table.Columns.Count);
 					ReadChildren(xml, delegate
@@ -340,17 +298,10 @@ namespace Britevex.Objects
 							case "X":
 								values.Add(ParseValue(FromHex(xml.ReadElementContentAsString()), table.Columns[values.Count].DataType));
 								break;
-							default:
-								xml.Skip();
-								break;
 						}
 					});
-					if (values.Count != table.Columns.Count)
-						throw new FormatException(string.Format("Число значений строки таблицы «{0}» не совпадает с числом колонок", table.TableName));
 					table.Rows.Add(values.ToArray());
 				}
-				else
-					xml.Skip();
 			});
 			table.AcceptChanges();
 			return table;
@@ -388,14 +339,6 @@ namespace Britevex.Objects
 			return value == null ? null : FromHex(value);
 		}
 
-		private static string Required(XmlReader xml, string name)
-		{
-			string value = xml.GetAttribute(name);
-			if (value == null)
-				throw new FormatException(string.Format("Нет атрибута {0} элемента {1}", name, xml.LocalName));
-			return value;
-		}
-
 		#endregion
 
 		public void Dispose()
@@ -407,13 +350,6 @@ namespace Britevex.Objects
 				writer = null;
 			}
 			pending.Clear();
-		}
-
-		private void StartUse()
-		{
-			if (used)
-				throw new InvalidOperationException("Объект виртуального пакета уже использован");
-			used = true;
 		}
 
 		#region Values
@@ -494,8 +430,6 @@ namespace Britevex.Objects
 
 		private static string FromHex(string hex)
 		{
-			if (hex.Length % 4 != 0)
-				throw new FormatException("Неверная длина шестнадцатеричной строки");
 			var text = new StringBuilder(hex.Length / 4);
 			for (int i = 0; i < hex.Length; i += 4)
 				text.Append((char)int.Parse(hex.Substring(i, 4), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture));

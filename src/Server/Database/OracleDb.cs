@@ -49,8 +49,6 @@ namespace Britevex.Server.Database
 
         public OracleDbWrapper(IOracleDatabase database)
         {
-            if (database == null)
-                throw new ArgumentNullException("database");
             this.database = database;
         }
 

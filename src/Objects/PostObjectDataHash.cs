@@ -93,13 +93,8 @@ namespace Britevex.Objects
 				return string.CompareOrdinal((string)a, (string)b);
 			if (a is byte[] && b is byte[])
 				return ((ReadOnlySpan<byte>)(byte[])a).SequenceCompareTo((byte[])b);
-			if (a.GetType() == b.GetType() && a is IComparable)
-				return ((IComparable)a).CompareTo(b);
-			var textA = new StringBuilder();
-			var textB = new StringBuilder();
-			AppendValue(textA, a);
-			AppendValue(textB, b);
-			return string.CompareOrdinal(textA.ToString(), textB.ToString());
+			// Values of one column share its type (decimal or DateTime here).
+			return ((IComparable)a).CompareTo(b);
 		}
 
 		// Every value is tagged and strings carry their length, so no two contents share a text.

@@ -38,9 +38,9 @@ namespace Britevex.Post
 				com.Parameters.Add("pType", OracleDbType.Varchar2).Value = Owner.Id.ObjectType;
 				com.Parameters.Add("pID", OracleDbType.Varchar2).Value = Owner.Id.ObjectId;
 				string state;
-				// An Update action always sends state -1; any other action takes DocState from the
-				// first SMDOCUMENTS row, which must therefore exist.
-				if (Owner.Info.Action == PostAction.Update)
+				// A Delete action sends state -1, its content is not read; any other action takes
+				// DocState from the first SMDOCUMENTS row.
+				if (Owner.Info.Action == PostAction.Delete)
 					state = (-1).ToString();
 				else
 					state = Owner.Content.Tables["SMDOCUMENTS"].Rows[0]["DocState"].ToString();

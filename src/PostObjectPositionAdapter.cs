@@ -63,16 +63,16 @@ namespace Britevex.Post
         {
             // сохранить у себя списки <модуль,роль>
             m_arModuleRole.Clear();
-            // DataTableCollection returns null for a missing table, so content without
-            // SMGRANTEDMODULES or SMGRANTEDFUNCTIONS throws here.
-            foreach (DataRow dr in Owner.Content.Tables["SMGRANTEDMODULES"].Rows)
+            // The stored position's modules and functions; DataTableCollection returns null for
+            // a missing table, so stored content without SMGRANTEDMODULES or SMGRANTEDFUNCTIONS throws here.
+            foreach (DataRow dr in oldPost.Content.Tables["SMGRANTEDMODULES"].Rows)
             {
                 m_arModuleRole.Add(dr["APPID"]);
             }
 
             // сохранить у себя список <операция,роль>
             m_arFuncRole.Clear();
-            foreach (DataRow dr in Owner.Content.Tables["SMGRANTEDFUNCTIONS"].Rows)
+            foreach (DataRow dr in oldPost.Content.Tables["SMGRANTEDFUNCTIONS"].Rows)
             {
                 m_arFuncRole.Add(dr["FUNCID"]);
             }

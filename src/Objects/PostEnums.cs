@@ -9,7 +9,6 @@ namespace Britevex.Objects
 		Add = 0,
 		Create = 0,
 		Change = 1,
-		Update = 1,
 		Delete = 2,
 		remove = 2,
 		Insert = 3,

@@ -11,19 +11,20 @@ namespace Britevex.Post.Tests
     /// </summary>
     public class AdapterTests
     {
-        private static StandIn Site(params string[] statements)
+        private static StandIn Site(params Sql[] statements)
         {
             return new StandIn(StandIn.Site.Concat(statements).ToArray());
         }
 
-        private static string PostTable(string type, string table, int order)
+        private static Sql PostTable(string type, string table, int order)
         {
-            return "insert into SMPostTable(ObjType, TableName, TableOrder) values('" + type + "', '" + table + "', " + order + ")";
+            return new Sql("insert into SMPostTable(ObjType, TableName, TableOrder) values(:p0, :p1, :p2)", type, table, order);
         }
 
-        private static string Doc(string id, string type, int state)
+        private static Sql Doc(string id, string type, int state)
         {
-            return "insert into SMDOCUMENTS(ID, DOCTYPE, DOCSTATE, CREATEDAT, TOTALSUM) values('" + id + "', '" + type + "', " + state + ", '2024-03-01 10:00:00', 30)";
+            return new Sql("insert into SMDOCUMENTS(ID, DOCTYPE, DOCSTATE, CREATEDAT, TOTALSUM) values(:p0, :p1, :p2, :p3, 30)",
+                id, type, state, new DateTime(2024, 3, 1, 10, 0, 0));
         }
 
         // Package 1 of site A to location 2, loaded at B from location 1.
@@ -65,7 +66,7 @@ namespace Britevex.Post.Tests
         [Fact]
         public void ActMarkDocumentAndProcessedOrderTakeTheirOwnSteps()
         {
-            string[] types =
+            Sql[] types =
             {
                 "create table SMDOCPROPS(DOCID VARCHAR2(50) not null, DOCTYPE CHAR(2) not null, PARAMNAME VARCHAR2(100) not null, PARAMVALUE VARCHAR2(255), primary key(DOCID, DOCTYPE, PARAMNAME))",
                 "create table SMSPECTOBACCOUD(DOCID VARCHAR2(50) not null, DOCTYPE CHAR(2) not null, SPECITEM NUMBER(10) not null, MARKCODE VARCHAR2(200), primary key(DOCID, DOCTYPE, SPECITEM))",
@@ -76,10 +77,12 @@ namespace Britevex.Post.Tests
             using (StandIn a = Site(types))
             using (StandIn b = Site(types))
             {
+                b.Execute(Doc("A3", "AC", 1));
                 a.Execute(Doc("A1", "AC", 3), Doc("U1", "UD", 1), Doc("O1", "OR", 1),
                     "insert into SMDOCPROPS(DOCID, DOCTYPE, PARAMNAME, PARAMVALUE) values('A1', 'AC', 'System.AutoBlockAC', '1')",
                     "insert into SMSPECTOBACCOUD(DOCID, DOCTYPE, SPECITEM, MARKCODE) values('U1', 'UD', 1, '0104600000000017\u001d21ABC')");
                 a.Enqueue(1, 2, "AC", "A1");
+                a.Enqueue(1, 2, "AC", "A3", PostAction.Delete);
                 a.Enqueue(1, 2, "UD", "U1");
                 a.Enqueue(1, 2, "OR", "O1", paramInt: (int)PostObjectHandling.UD);
                 PostReply reply = Transfer(a, b);
@@ -87,6 +90,9 @@ namespace Britevex.Post.Tests
                 // A Done act with its auto-block flag is written with its properties.
                 Assert.Null(Error(reply, "AC A1"));
                 Assert.Equal("1", b.Scalar<string>("select PARAMVALUE from SMDOCPROPS where DOCID='A1'"));
+                // A removed act carries no content and is deleted.
+                Assert.Null(Error(reply, "AC A3"));
+                Assert.Equal(0, b.Scalar<int>("select count(*) from SMDOCUMENTS where ID='A3'"));
                 // The mark codes of a UD document are read without separators.
                 Assert.Null(Error(reply, "UD U1"));
                 Assert.Equal("010460000000001721ABC", b.Scalar<string>("select MARKCODE from SMSPECTOBACCOUD where DOCID='U1'"));
@@ -100,23 +106,24 @@ namespace Britevex.Post.Tests
         public void DatabaseRegistryImportsDatabasesFirstAndNeedsItsScheme()
         {
             const string id = "00112233445566778899AABBCCDDEEFF";
-            string[] scheme = { PostTable("CF", "SVDATABASES", 1), PostTable("CF", "SVSYSINFOEX", 2) };
+            byte[] dbId = Convert.FromHexString(id);
+            Sql[] scheme = { PostTable("CF", "SVDATABASES", 1), PostTable("CF", "SVSYSINFOEX", 2) };
             // At B an info row needs its database row first, as a foreign key would have it.
-            string reference = "create trigger SVSYSINFOEX_DB before insert on SVSYSINFOEX"
+            Sql reference = "create trigger SVSYSINFOEX_DB before insert on SVSYSINFOEX"
                 + " when not exists(select * from SVDATABASES where DBID=new.DBID) begin select raise(abort, 'no database'); end";
             using (StandIn a = Site(scheme))
-            using (StandIn b = Site(scheme.Concat(new[] { reference }).ToArray()))
+            using (StandIn b = Site(scheme.Append(reference).ToArray()))
             using (StandIn c = Site(PostTable("CF", "SVDATABASES", 1)))
             {
-                a.Execute("insert into SVDATABASES(DBID, DBNAME) values(X'" + id + "', 'Shop 7')",
-                    "insert into SVSYSINFOEX(DBID, PARAMNAME, PARAMVALUE) values(X'" + id + "', 'DBVERSION', '4.5')");
+                a.Execute(new Sql("insert into SVDATABASES(DBID, DBNAME) values(:p0, 'Shop 7')", dbId),
+                    new Sql("insert into SVSYSINFOEX(DBID, PARAMNAME, PARAMVALUE) values(:p0, 'DBVERSION', '4.5')", dbId));
                 a.Enqueue(1, 2, "CF", id);
                 string file = a.Download(1, 2);
 
                 PostReply reply = b.Upload(file, 1);
                 Assert.Null(Error(reply, "CF " + id));
-                Assert.Equal("Shop 7", b.Scalar<string>("select DBNAME from SVDATABASES where DBID='" + id + "'"));
-                Assert.Equal("4.5", b.Scalar<string>("select PARAMVALUE from SVSYSINFOEX where DBID='" + id + "'"));
+                Assert.Equal("Shop 7", b.Scalar<string>("select DBNAME from SVDATABASES where DBID=:p0", dbId));
+                Assert.Equal("4.5", b.Scalar<string>("select PARAMVALUE from SVSYSINFOEX where DBID=:p0", dbId));
 
                 reply = c.Upload(file, 1);
                 Assert.Contains("Неверные данные в таблице SVPOSTTABLE для объекта CF", Error(reply, "CF " + id));
@@ -127,7 +134,7 @@ namespace Britevex.Post.Tests
         [Fact]
         public void RequestRunsOnlyWhenTheDatabaseKnowsIt()
         {
-            string[] requests =
+            Sql[] requests =
             {
                 "create table SMPOSTREQUESTS(PROCNAME VARCHAR2(100) not null primary key)",
                 PostTable("RQ", "SMPOSTREQUESTS", 1),
@@ -179,7 +186,7 @@ namespace Britevex.Post.Tests
         [Fact]
         public void BarcodeIsWrittenByKeyAndOtherEquipmentIdsCarryNothing()
         {
-            string[] items =
+            Sql[] items =
             {
                 "create table EQITEMS(KIND VARCHAR2(20) not null, CODE VARCHAR2(50) not null, ARTICLE VARCHAR2(50), primary key(KIND, CODE))",
                 PostTable("EQ", "EQITEMS", 1),
@@ -203,7 +210,7 @@ namespace Britevex.Post.Tests
         [Fact]
         public void RestsAreReceivedOnlyOnce()
         {
-            string[] rests =
+            Sql[] rests =
             {
                 "create table EGAISRESTS(FSRARID VARCHAR2(20) not null, ALCCODE VARCHAR2(30) not null, QUANTITY NUMBER(12,3), primary key(FSRARID, ALCCODE))",
                 PostTable("ER", "EGAISRESTS", 1),
@@ -253,7 +260,7 @@ namespace Britevex.Post.Tests
         [Fact]
         public void ReferenceCarriesEveryRowOfItsTables()
         {
-            string[] units = { "create table UNITS(ID NUMBER(10) not null primary key, NAME VARCHAR2(50))", PostTable("RF", "UNITS", 1) };
+            Sql[] units = { "create table UNITS(ID NUMBER(10) not null primary key, NAME VARCHAR2(50))", PostTable("RF", "UNITS", 1) };
             using (StandIn a = Site(units))
             using (StandIn b = Site(units))
             {
@@ -270,7 +277,7 @@ namespace Britevex.Post.Tests
         [Fact]
         public void PositionsAreWrittenNewAndChangedWithTheirRoles()
         {
-            string[] positions =
+            Sql[] positions =
             {
                 "create table SMPOSITIONS(ID NUMBER(10) not null primary key, NAME VARCHAR2(100))",
                 "create table SMGRANTEDMODULES(POSID NUMBER(10) not null, APPID NUMBER(10) not null, primary key(POSID, APPID))",
@@ -299,7 +306,7 @@ namespace Britevex.Post.Tests
         [Fact]
         public void BlobIsWrittenWholeAndOlderVersionIsRefused()
         {
-            string[] images =
+            Sql[] images =
             {
                 "create table IMAGES(ID NUMBER(10) not null primary key, DATA BLOB)",
                 PostTable("IM", "IMAGES", 1),

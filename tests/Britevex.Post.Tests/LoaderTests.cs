@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using Britevex.Core;
 using Britevex.Objects;
 using Xunit;
 
@@ -61,6 +62,16 @@ namespace Britevex.Post.Tests
         }
 
         [Fact]
+        public void DownloadRefusesMissingVirtualPackage()
+        {
+            using (StandIn a = new StandIn(StandIn.Site))
+            {
+                BaseException error = Assert.Throws<BaseException>(() => a.Download(99, 3));
+                Assert.Equal("Нет записи о виртуальном пакете № 99", error.Message);
+            }
+        }
+
+        [Fact]
         public void UploadWritesUpdatesAndDeletesObjects()
         {
             using (StandIn a = SiteA())
@@ -91,6 +102,19 @@ namespace Britevex.Post.Tests
                 Assert.Equal("Rye bread", b.Scalar<string>("select NAME from GOODSGROUPS where ID=1"));
                 Assert.Equal(4m, b.Scalar<decimal>("select QUANTITY from SMSPEC where DOCID='D1'"));
                 Assert.Equal(1, b.Scalar<int>("select count(*) from SMSPEC where DOCID='D1'"));
+            }
+        }
+
+        [Fact]
+        public void PackageErrorIsReportedWithoutObjectId()
+        {
+            using (StandIn b = new StandIn(StandIn.Site))
+            {
+                PostReply reply = b.Upload(Path.Combine(b.Folder, "missing.SVP"), 1);
+
+                PostReplyEntry entry = Assert.Single(reply.Entries);
+                Assert.Equal(default(ZentemexObject), entry.Id);
+                Assert.IsType<FileNotFoundException>(entry.Error);
             }
         }
 

@@ -19,7 +19,7 @@ namespace Britevex.Post.Tests
         /// A composite-key type GR (table GOODSGROUPS keyed by ID) and a document type WI
         /// (SMDOCUMENTS with the detail table SMSPEC), locations 1 and 2.
         /// </summary>
-        public static readonly string[] Site =
+        public static readonly Sql[] Site =
         {
             "create table GOODSGROUPS(ID NUMBER(10) not null primary key, NAME VARCHAR2(100), PRICE NUMBER(12,2))",
             "create table SMSPEC(DOCID VARCHAR2(50) not null, DOCTYPE CHAR(2) not null, SPECITEM NUMBER(10) not null, ARTICLE VARCHAR2(50), QUANTITY NUMBER(12,3), primary key(DOCID, DOCTYPE, SPECITEM))",
@@ -32,7 +32,7 @@ namespace Britevex.Post.Tests
 
         private readonly string folder;
 
-        public StandIn(params string[] statements)
+        public StandIn(params Sql[] statements)
         {
             folder = Path.Combine(Path.GetTempPath(), "britevex-post-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -52,32 +52,51 @@ namespace Britevex.Post.Tests
             return new OracleDb(new ConnectionParams(File, "user", "password").ToString(), null, true);
         }
 
-        public void Execute(params string[] statements)
+        public void Execute(params Sql[] statements)
         {
             using (IOracleDatabase db = Open())
             {
-                foreach (string statement in statements)
-                    OracleRunner.ExecuteNonQuery(statement, db.Connection);
+                foreach (Sql statement in statements)
+                    using (OracleSafeCommand command = Command(db, statement))
+                        command.ExecuteNonQuery();
             }
         }
 
-        public DataTable Select(string text)
+        public DataTable Select(string text, params object[] values)
         {
             using (IOracleDatabase db = Open())
-            using (OracleSafeAdapter adapter = new OracleSafeAdapter(text, db.Connection))
+            using (OracleSafeAdapter adapter = new OracleSafeAdapter())
             {
+                adapter.SelectCommand = Command(db, new Sql(text, values));
                 DataTable table = new DataTable();
                 OracleRunner.Fill(adapter, table);
                 return table;
             }
         }
 
-        public T Scalar<T>(string text)
+        public T Scalar<T>(string text, params object[] values)
         {
             using (IOracleDatabase db = Open())
+            using (OracleSafeCommand command = Command(db, new Sql(text, values)))
             {
-                return OracleRunner.ExecuteScalar<T>(text, db.Connection);
+                return command.ExecuteScalar<T>();
             }
+        }
+
+        // The values are bound in order as :p0, :p1, ...
+        private static OracleSafeCommand Command(IOracleDatabase db, Sql statement)
+        {
+            OracleSafeCommand command = db.Connection.CreateCommand(statement.Text);
+            for (int i = 0; i < statement.Values.Length; i++)
+            {
+                object value = statement.Values[i];
+                OracleDbType type = value is string ? OracleDbType.Varchar2
+                    : value is DateTime ? OracleDbType.Date
+                    : value is byte[] ? OracleDbType.Raw
+                    : OracleDbType.Decimal;
+                command.Parameters.Add("p" + i, type).Value = value;
+            }
+            return command;
         }
 
         /// <summary>
@@ -144,6 +163,27 @@ namespace Britevex.Post.Tests
         public void Dispose()
         {
             Directory.Delete(folder, true);
+        }
+    }
+
+    /// <summary>
+    /// A statement with the values it binds; plain text converts to one without values.
+    /// </summary>
+    internal sealed class Sql
+    {
+        public Sql(string text, params object[] values)
+        {
+            Text = text;
+            Values = values;
+        }
+
+        public string Text { get; private set; }
+
+        public object[] Values { get; private set; }
+
+        public static implicit operator Sql(string text)
+        {
+            return new Sql(text);
         }
     }
 }

@@ -15,21 +15,21 @@ namespace Britevex.Post.Tests
         // GR objects under the condition ID < 10: 1 equal, 2 different, 3 only at A, 4 only at B.
         private static StandIn SiteA()
         {
-            return Site("GUID-A", "(1, 'Bread', 10)", "(2, 'Milk', 5)", "(3, 'Salt', 1)", "(50, 'Other', 1)");
+            return Site("GUID-A", (1, "Bread", 10), (2, "Milk", 5), (3, "Salt", 1), (50, "Other", 1));
         }
 
         private static StandIn SiteB()
         {
-            return Site("GUID-B", "(1, 'Bread', 10)", "(2, 'Milk', 6)", "(4, 'Tea', 3)", "(50, 'Other', 2)");
+            return Site("GUID-B", (1, "Bread", 10), (2, "Milk", 6), (4, "Tea", 3), (50, "Other", 2));
         }
 
-        private static StandIn Site(string guid, params string[] groups)
+        private static StandIn Site(string guid, params (int Id, string Name, int Price)[] groups)
         {
             StandIn site = new StandIn(StandIn.Site);
             site.Execute(
-                "insert into SSSysInfo(ParamName, ParamValue) values('DBID', '" + guid + "')",
+                new Sql("insert into SSSysInfo(ParamName, ParamValue) values('DBID', :p0)", guid),
                 "insert into SMPostTable(ObjType, TableName, TableOrder) values('SY', 'TTPOSTOBJHASH', 1)");
-            site.Execute(groups.Select(g => "insert into GOODSGROUPS(ID, NAME, PRICE) values" + g).ToArray());
+            site.Execute(groups.Select(g => new Sql("insert into GOODSGROUPS(ID, NAME, PRICE) values(:p0, :p1, :p2)", g.Id, g.Name, g.Price)).ToArray());
             return site;
         }
 
@@ -39,10 +39,10 @@ namespace Britevex.Post.Tests
         private static void Process(StandIn a, string id, string type, string parent, int remoteDb, params string[] items)
         {
             a.Execute(
-                "insert into SMProcess(ProcessID, ProcessType, ParentProcessID, ParentProcessType) values('" + id + "', '" + type + "', "
-                    + (parent == null ? "null, null" : "'" + parent + "', 'SYCP'") + ")",
-                "insert into SMPostSynchroProcess(ProcessID, ProcessType, RemoteDB, ObjType, State) values('" + id + "', '" + type + "', " + remoteDb + ", 'GR', 0)");
-            a.Execute(items.Select(i => "insert into SMPostSynchroItems(ProcessID, ProcessType, ObjID, Result) values('" + id + "', '" + type + "', '" + i + "', 0)").ToArray());
+                new Sql("insert into SMProcess(ProcessID, ProcessType, ParentProcessID, ParentProcessType) values(:p0, :p1, :p2, :p3)",
+                    id, type, parent, parent == null ? null : "SYCP"),
+                new Sql("insert into SMPostSynchroProcess(ProcessID, ProcessType, RemoteDB, ObjType, State) values(:p0, :p1, :p2, 'GR', 0)", id, type, remoteDb));
+            a.Execute(items.Select(i => new Sql("insert into SMPostSynchroItems(ProcessID, ProcessType, ObjID, Result) values(:p0, :p1, :p2, 0)", id, type, i)).ToArray());
         }
 
         /// <summary>
@@ -52,8 +52,8 @@ namespace Britevex.Post.Tests
         private static string Package(StandIn site, int package, int target)
         {
             site.Execute(
-                "insert into SMPostVirtPacks(ID, Created, Target) values(" + package + ", Sysdate, " + target + ")",
-                "update SMPostQueueInProcessing set VirtPack=" + package + " where VirtPack is null");
+                new Sql("insert into SMPostVirtPacks(ID, Created, Target) values(:p0, Sysdate, :p1)", package, target),
+                new Sql("update SMPostQueueInProcessing set VirtPack=:p0 where VirtPack is null", package));
             return site.Download(package, target);
         }
 
@@ -75,13 +75,13 @@ namespace Britevex.Post.Tests
 
         private static string Items(StandIn a, string id)
         {
-            DataTable items = a.Select("select ObjID, Result from SMPostSynchroItems where ProcessID='" + id + "' order by ObjID");
+            DataTable items = a.Select("select ObjID, Result from SMPostSynchroItems where ProcessID=:p0 order by ObjID", id);
             return string.Join(", ", items.Rows.Cast<DataRow>().Select(r => r["OBJID"] + " " + (PostSynchroCompare)Convert.ToInt32(r["RESULT"])));
         }
 
         private static PostSynchroState State(StandIn a, string id)
         {
-            return (PostSynchroState)a.Scalar<int>("select State from SMPostSynchroProcess where ProcessID='" + id + "'");
+            return (PostSynchroState)a.Scalar<int>("select State from SMPostSynchroProcess where ProcessID=:p0", id);
         }
 
         [Fact]

@@ -15,8 +15,6 @@ namespace Britevex.Core
         /// </summary>
         public static string TobaccoMarkWithoutSeparators(string markCode, bool allControlChars)
         {
-            if (markCode == null)
-                return null;
             StringBuilder result = new StringBuilder(markCode.Length);
             foreach (char c in markCode)
             {

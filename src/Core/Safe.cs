@@ -44,18 +44,7 @@ namespace Britevex.Core
 
         public static bool ToBool(string value)
         {
-            if (value == null)
-                return false;
-            switch (value.Trim().ToUpperInvariant())
-            {
-                case "1":
-                case "Y":
-                case "YES":
-                case "TRUE":
-                    return true;
-                default:
-                    return false;
-            }
+            return value == "1";
         }
 
         public static string ToDotNetSqlString(string value)
@@ -83,8 +72,6 @@ namespace Britevex.Core
         /// </summary>
         public static string CreateInStatement(string column, ICollection<string> values)
         {
-            if (values == null || values.Count == 0)
-                return "1=0";
             StringBuilder sql = new StringBuilder("(");
             int count = 0;
             foreach (string value in values)

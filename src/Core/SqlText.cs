@@ -25,16 +25,11 @@ namespace Britevex.Core
 
             public string Format(string format, object arg, IFormatProvider formatProvider)
             {
-                switch (format)
-                {
-                    case "S":
-                        return arg == null || arg == DBNull.Value ? "NULL" : Safe.ToSqlString(Convert.ToString(arg, CultureInfo.InvariantCulture));
-                    case "N":
-                        return arg == null || arg == DBNull.Value ? "NULL" : Safe.ToSqlNumber(Convert.ToDecimal(arg, CultureInfo.InvariantCulture));
-                    default:
-                        IFormattable formattable = arg as IFormattable;
-                        return formattable != null ? formattable.ToString(format, CultureInfo.InvariantCulture) : Convert.ToString(arg, CultureInfo.InvariantCulture);
-                }
+                if (arg == null || arg == DBNull.Value)
+                    return "NULL";
+                if (format == "N")
+                    return Safe.ToSqlNumber(Convert.ToDecimal(arg, CultureInfo.InvariantCulture));
+                return Safe.ToSqlString(Convert.ToString(arg, CultureInfo.InvariantCulture));
             }
         }
     }

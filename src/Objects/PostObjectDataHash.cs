@@ -9,7 +9,7 @@ namespace Britevex.Objects
 {
 	/// <summary>
 	/// Hash of a post object's content, the same for the same data in any database: tables and
-	/// columns are taken by name, rows in key order, values as invariant text.
+	/// columns are taken by name, rows in the order of their text, values as invariant text.
 	/// </summary>
 	public class PostObjectDataHash
 	{
@@ -52,7 +52,7 @@ namespace Britevex.Objects
 						Append(text, 'C', column.ColumnName);
 					sha.AppendData(Encoding.UTF8.GetBytes(text.ToString()));
 
-					var rows = new List<KeyValuePair<DataRow, string>>();
+					var rows = new List<string>();
 					foreach (DataRow row in table.Rows)
 					{
 						if (row.RowState == DataRowState.Deleted)
@@ -60,41 +60,14 @@ namespace Britevex.Objects
 						text.Clear();
 						foreach (DataColumn column in columns)
 							AppendValue(text, row[column]);
-						rows.Add(new KeyValuePair<DataRow, string>(row, text.ToString()));
+						rows.Add(text.ToString());
 					}
-					DataColumn[] key = table.PrimaryKey;
-					rows.Sort((a, b) => CompareRows(a, b, key));
-					foreach (KeyValuePair<DataRow, string> row in rows)
-						sha.AppendData(Encoding.UTF8.GetBytes("R" + row.Value));
+					rows.Sort(string.CompareOrdinal);
+					foreach (string row in rows)
+						sha.AppendData(Encoding.UTF8.GetBytes("R" + row));
 				}
 				return Convert.ToHexString(sha.GetHashAndReset());
 			}
-		}
-
-		private static int CompareRows(KeyValuePair<DataRow, string> a, KeyValuePair<DataRow, string> b, DataColumn[] key)
-		{
-			foreach (DataColumn column in key)
-			{
-				int result = CompareValues(a.Key[column], b.Key[column]);
-				if (result != 0)
-					return result;
-			}
-			// Rows of tables without a key keep a fixed order too.
-			return string.CompareOrdinal(a.Value, b.Value);
-		}
-
-		private static int CompareValues(object a, object b)
-		{
-			bool aNull = a == null || a == DBNull.Value;
-			bool bNull = b == null || b == DBNull.Value;
-			if (aNull || bNull)
-				return aNull == bNull ? 0 : (aNull ? -1 : 1);
-			if (a is string && b is string)
-				return string.CompareOrdinal((string)a, (string)b);
-			if (a is byte[] && b is byte[])
-				return ((ReadOnlySpan<byte>)(byte[])a).SequenceCompareTo((byte[])b);
-			// Values of one column share its type (decimal or DateTime here).
-			return ((IComparable)a).CompareTo(b);
 		}
 
 		// Every value is tagged and strings carry their length, so no two contents share a text.

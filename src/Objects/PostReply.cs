@@ -68,11 +68,6 @@ namespace Britevex.Objects
 
 		public string DbaseVersion { get; private set; }
 
-		/// <summary>
-		/// True when only errors are reported, not successes.
-		/// </summary>
-		public bool ErrorsOnly { get; private set; }
-
 		public ReadOnlyCollection<PostReplyEntry> Entries
 		{
 			get { return entries.AsReadOnly(); }
@@ -84,7 +79,6 @@ namespace Britevex.Objects
 			VirtualPackageId = virtualPackageId;
 			DbaseGuid = dbaseGuid;
 			DbaseVersion = dbaseVersion;
-			ErrorsOnly = errorsOnly;
 		}
 
 		public void AddError(Exception error)

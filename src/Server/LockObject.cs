@@ -14,21 +14,16 @@ namespace Britevex.Server
     {
         private readonly OracleTransConn connection;
         private readonly ZentemexObject id;
-        private bool locked;
 
         public LockObject(OracleTransConn connection, ZentemexObject id)
         {
             this.connection = connection;
             this.id = id;
             Execute(connection, "1", id);
-            locked = true;
         }
 
         public void Dispose()
         {
-            if (!locked)
-                return;
-            locked = false;
             Execute(connection, "0", id);
         }
 

@@ -56,7 +56,6 @@ namespace Oracle.ManagedDataAccess.Client
 
         public override string ConnectionString { get => connectionString; set => connectionString = value; }
 
-        public string ClientId { get; set; }
         public override string Database => string.Empty;
         public override string DataSource => FilePath;
         public override string ServerVersion => "SQLite stand-in";
@@ -73,8 +72,6 @@ namespace Oracle.ManagedDataAccess.Client
 
         public override void Open()
         {
-            if (Sqlite != null)
-                throw new InvalidOperationException("The connection is already open");
             string path = FilePath;
             if (string.IsNullOrEmpty(path))
                 throw OracleException.Raise(12154, "TNS:could not resolve the connect identifier specified (no Data Source)");
@@ -112,15 +109,11 @@ namespace Oracle.ManagedDataAccess.Client
         }
 
         public new OracleTransaction BeginTransaction() => (OracleTransaction)BeginDbTransaction(IsolationLevel.Unspecified);
-        public new OracleCommand CreateCommand() => new OracleCommand(null, this);
+        public new OracleCommand CreateCommand() => new OracleCommand { Connection = this };
         public override void ChangeDatabase(string databaseName) => throw new NotSupportedException();
 
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
         {
-            if (Sqlite == null)
-                throw new InvalidOperationException("The connection is not open");
-            if (CurrentTransaction != null)
-                throw new InvalidOperationException("The connection already has a transaction");
             CurrentTransaction = new OracleTransaction(this, Sqlite.BeginTransaction());
             return CurrentTransaction;
         }
@@ -146,7 +139,6 @@ namespace Oracle.ManagedDataAccess.Client
         }
 
         internal SqliteTransaction Inner { get; private set; }
-        public new OracleConnection Connection => connection;
         public override IsolationLevel IsolationLevel => IsolationLevel.ReadCommitted;
         protected override DbConnection DbConnection => connection;
 
@@ -156,8 +148,6 @@ namespace Oracle.ManagedDataAccess.Client
         private void End(bool commit)
         {
             var inner = Inner;
-            if (inner == null)
-                throw new InvalidOperationException("The transaction has already been completed");
             Inner = null;
             connection.CurrentTransaction = null;
             try
@@ -176,36 +166,18 @@ namespace Oracle.ManagedDataAccess.Client
                 inner.Dispose();
             }
         }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && Inner != null && connection.Sqlite != null)
-                Rollback();
-            base.Dispose(disposing);
-        }
     }
 
     public sealed class OracleCommand : DbCommand
     {
         private readonly OracleParameterCollection parameters = new OracleParameterCollection();
 
-        public OracleCommand()
-        {
-        }
-
-        public OracleCommand(string cmdText) => CommandText = cmdText;
-
-        public OracleCommand(string cmdText, OracleConnection conn)
-        {
-            CommandText = cmdText;
-            Connection = conn;
-        }
-
         public override string CommandText { get; set; }
         public override int CommandTimeout { get; set; }
         public override CommandType CommandType { get; set; } = CommandType.Text;
         public new OracleConnection Connection { get; set; }
-        public bool BindByName { get; set; }
+        // The stand-in always binds by name, as the library asks.
+        public bool BindByName { set { } }
         public new OracleParameterCollection Parameters => parameters;
         public override bool DesignTimeVisible { get; set; }
         public override UpdateRowSource UpdatedRowSource { get; set; }
@@ -241,12 +213,7 @@ namespace Oracle.ManagedDataAccess.Client
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => Execute();
         protected override DbParameter CreateDbParameter() => new OracleParameter();
 
-        private OracleDataReader Execute()
-        {
-            if (Connection == null || Connection.State != ConnectionState.Open)
-                throw new InvalidOperationException("The command needs an open connection");
-            return Connection.StandIn.Execute(this);
-        }
+        private OracleDataReader Execute() => Connection.StandIn.Execute(this);
     }
 
     public sealed class OracleParameter : DbParameter
@@ -262,13 +229,6 @@ namespace Oracle.ManagedDataAccess.Client
         {
             ParameterName = parameterName;
             OracleDbType = type;
-        }
-
-        public OracleParameter(string parameterName, OracleDbType type, int size, string srcColumn)
-            : this(parameterName, type)
-        {
-            Size = size;
-            SourceColumn = srcColumn;
         }
 
         public OracleDbType OracleDbType { get; set; } = OracleDbType.Varchar2;
@@ -303,9 +263,6 @@ namespace Oracle.ManagedDataAccess.Client
             return param;
         }
 
-        public OracleParameter Add(string name, OracleDbType dbType) => Add(new OracleParameter(name, dbType));
-        public OracleParameter Add(string name, OracleDbType dbType, int size) => Add(new OracleParameter(name, dbType) { Size = size });
-        public OracleParameter Add(string name, OracleDbType dbType, int size, string srcColumn) => Add(new OracleParameter(name, dbType, size, srcColumn));
 
         public override int Add(object value)
         {
@@ -361,15 +318,7 @@ namespace Oracle.ManagedDataAccess.Client
         public override object this[int ordinal] => GetValue(ordinal);
         public override object this[string name] => GetValue(GetOrdinal(name));
 
-        private object[] Row
-        {
-            get
-            {
-                if (closed || position < 0 || position >= rows.Count)
-                    throw new InvalidOperationException("No current row");
-                return rows[position];
-            }
-        }
+        private object[] Row => rows[position];
 
         public override bool Read()
         {

@@ -107,12 +107,10 @@ namespace Oracle.ManagedDataAccess.Client
                 if (cmd.CommandType == CommandType.StoredProcedure)
                     return CallProcedure(cmd);
                 var statements = SqlDialect.Parse(cmd.CommandText, out bool block);
-                var names = statements.SelectMany(s => s).Where(x => x.Kind == TokenKind.Param)
-                    .Select(x => x.Text.Substring(1)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 Func<string, object> value = name =>
                 {
-                    int i = cmd.BindByName ? cmd.Parameters.IndexOf(name) : names.FindIndex(n => n.Equals(name, StringComparison.OrdinalIgnoreCase));
-                    if (i < 0 || i >= cmd.Parameters.Count)
+                    int i = cmd.Parameters.IndexOf(name);
+                    if (i < 0)
                         throw OracleException.Raise(1008, "not all variables bound (" + name + ")");
                     return ArgValue(cmd.Parameters[i]);
                 };

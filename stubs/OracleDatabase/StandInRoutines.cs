@@ -115,7 +115,7 @@ namespace Oracle.ManagedDataAccess.Client
             for (int k = 0; k < given.Count; k++)
             {
                 var p = given[k];
-                int i = cmd.BindByName ? Array.FindIndex(routine.Formals, f => f.Equals(p.ParameterName.TrimStart(':'), StringComparison.OrdinalIgnoreCase)) : k;
+                int i = Array.FindIndex(routine.Formals, f => f.Equals(p.ParameterName.TrimStart(':'), StringComparison.OrdinalIgnoreCase));
                 if (i < 0 || i >= args.Length)
                     throw OracleException.Raise(6550, "PLS-00306: wrong number or types of arguments in call to '" + name + "'");
                 bound[i] = p;

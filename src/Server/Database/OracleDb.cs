@@ -22,8 +22,6 @@ namespace Britevex.Server.Database
         public OracleDb(string connectionString, string clientId, bool open)
         {
             connection = new OracleConnection(connectionString);
-            if (clientId != null)
-                connection.ClientId = clientId;
             transConn = new OracleTransConn(connection);
             if (open)
                 connection.Open();

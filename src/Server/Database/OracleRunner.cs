@@ -81,8 +81,6 @@ namespace Britevex.Server.Database
             if (value == null || value == DBNull.Value)
                 return default(T);
             Type type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
-            if (type == typeof(bool) && value is string)
-                return (T)(object)Safe.ToBool((string)value);
             return (T)Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
         }
     }

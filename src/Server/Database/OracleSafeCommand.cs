@@ -137,7 +137,8 @@ namespace Britevex.Server.Database
 
         /// <summary>
         /// Values the client returns as its own types come back as .NET values: int for Int32,
-        /// decimal for Decimal, DateTime for Date, and DBNull for null.
+        /// decimal for Decimal, DateTime for Date, and DBNull for null, but a null Decimal stays
+        /// a null OracleDecimal, which a function's caller tests with IsNull.
         /// </summary>
         public object Value
         {
@@ -148,7 +149,7 @@ namespace Britevex.Server.Database
                 {
                     OracleDecimal number = (OracleDecimal)value;
                     if (number.IsNull)
-                        return DBNull.Value;
+                        return parameter.OracleDbType == OracleDbType.Int32 ? DBNull.Value : (object)number;
                     return parameter.OracleDbType == OracleDbType.Int32 ? (object)(int)number.Value : number.Value;
                 }
                 if (value is OracleDate)

@@ -64,7 +64,8 @@ namespace Britevex.Post
             // сохранить у себя списки <модуль,роль>
             m_arModuleRole.Clear();
             // The stored position's modules and functions; DataTableCollection returns null for
-            // a missing table, so stored content without SMGRANTEDMODULES or SMGRANTEDFUNCTIONS throws here.
+            // a missing table, so stored content without SMGRANTEDMODULES or SMGRANTEDFUNCTIONS
+            // throws here.
             foreach (DataRow dr in oldPost.Content.Tables["SMGRANTEDMODULES"].Rows)
             {
                 m_arModuleRole.Add(dr["APPID"]);

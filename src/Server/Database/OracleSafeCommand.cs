@@ -148,9 +148,9 @@ namespace Britevex.Server.Database
                 if (value is OracleDecimal)
                 {
                     OracleDecimal number = (OracleDecimal)value;
-                    if (number.IsNull)
-                        return parameter.OracleDbType == OracleDbType.Int32 ? DBNull.Value : (object)number;
-                    return parameter.OracleDbType == OracleDbType.Int32 ? (object)(int)number.Value : number.Value;
+                    if (parameter.OracleDbType == OracleDbType.Int32)
+                        return number.IsNull ? DBNull.Value : (object)(int)number.Value;
+                    return number.IsNull ? (object)number : number.Value;
                 }
                 if (value is OracleDate)
                 {

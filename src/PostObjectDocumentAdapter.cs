@@ -264,15 +264,7 @@ namespace Britevex.Post
                             "Select DocState from Zentemex.SMDocuments where DocType={0} and ID={1}",
                             Safe.ToSqlString(Owner.Id.ObjectType), Safe.ToSqlString(Owner.Id.ObjectId));
 
-                        try
-                        {
-                            // Query failures are swallowed; the empty-state check below then
-                            // reports the document as not found.
-                            OracleRunner.ExecuteScalar(sql, transaction, ref sDocState);
-                        }
-                        catch (Exception)
-                        {
-                        }
+                        OracleRunner.ExecuteScalar(sql, transaction, ref sDocState);
 
                         // An empty state after the lookup means there is no such row, and the load
                         // of this object stops with an error.

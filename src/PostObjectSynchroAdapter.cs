@@ -1175,8 +1175,8 @@ namespace Britevex.Post
 			private void WriteSynchroResultSYR(DataTable newHashTable, int processId)
 			{
 				// New SYR items take ObjID and Result from the matching item of the parent
-				// process. ProcessType is not in the column list.
-				string insertCommandText = String.Format(CultureInfo.InvariantCulture, "Insert into Supermag.SMPostSynchroItems(ProcessID, ObjID, Result) select P.ProcessID, I.ObjID, I.Result from Supermag.SMPostSynchroItems I, Supermag.SMProcess P where P.ProcessID={0} and P.ProcessType={1} and I.ProcessID=P.ParentProcessID and I.ProcessType=P.ParentProcessType and I.ObjID=:pObjID", 
+				// process.
+				string insertCommandText = String.Format(CultureInfo.InvariantCulture, "Insert into Supermag.SMPostSynchroItems(ProcessID, ProcessType, ObjID, Result) select P.ProcessID, P.ProcessType, I.ObjID, I.Result from Supermag.SMPostSynchroItems I, Supermag.SMProcess P where P.ProcessID={0} and P.ProcessType={1} and I.ProcessID=P.ParentProcessID and I.ProcessType=P.ParentProcessType and I.ObjID=:pObjID", 
 					Safe.ToSqlString(processId.ToString()),
 					Safe.ToSqlString("SYR"));
 				string updateCommandText = String.Format("Update Supermag.SMPostSynchroItems C set Result= (select I.Result from Supermag.SMPostSynchroItems I, Supermag.SMProcess P where P.ProcessID=C.ProcessID and P.ProcessType=C.ProcessType and I.ProcessID=P.ParentProcessID and I.ProcessType=P.ParentProcessType and I.ObjID=C.ObjID) where C.ProcessID={0} and C.ProcessType={1} and C.ObjID=:pObjID and exists (select I.Result from Supermag.SMPostSynchroItems I, Supermag.SMProcess P where P.ProcessID=C.ProcessID and P.ProcessType=C.ProcessType and I.ProcessID=P.ParentProcessID and I.ProcessType=P.ParentProcessType and I.ObjID=C.ObjID)",

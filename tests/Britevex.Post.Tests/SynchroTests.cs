@@ -127,9 +127,14 @@ namespace Britevex.Post.Tests
                 a.Enqueue(2, 2, "GR", "4", PostAction.remove);
                 Assert.All(b.Upload(a.Download(2, 2), 1).Entries, e => Assert.Null(e.Error));
                 Process(a, "12", "SYR", "10", 2, "1", "2", "3", "4");
-                Cycle(a, b, 3, "12", 2299);
+                a.Enqueue(3, 2, "SY", "GR\t12", PostAction.Add, 2299);
+                Assert.All(b.Upload(a.Download(3, 2), 1).Entries, e => Assert.Null(e.Error));
+                // An item that A dropped after the query is made again from B's answer.
+                a.Execute(new Sql("delete from SMPostSynchroItems where ProcessID=:p0 and ObjID=:p1", "12", "4"));
+                Assert.All(a.Upload(Package(b, 3, 1), 2).Entries, e => Assert.Null(e.Error));
 
                 Assert.Equal("1 Equals, 2 Different, 3 Exist, 4 Miss", Items(a, "12"));
+                Assert.Equal(4, a.Scalar<int>("select count(*) from SMPostSynchroItems where ProcessID=:p0 and ProcessType=:p1", "12", "SYR"));
                 Assert.Equal(PostSynchroState.InProgress, State(a, "12"));
             }
         }

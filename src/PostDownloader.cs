@@ -163,8 +163,8 @@ namespace Britevex.Post
 			var cmdText = "Select EnqTime, EnqSeq, Target, ObjType, ObjID, ParamInt, ParamStr, TransFlags, VirtPack, Commentary from Supermag.SMPostQueueInProcessing where VirtPack="
 				+ virtualPackRecord[VirtualPackageRecord.Field.Id]
 				+ " order by decode(ObjType,'RF',decode(ObjID,'SADOCDEFAULTS',3,0),'DT',1,'SH',2,'CD',3,'CL',4,5),EnqTime,EnqSeq";
-			using (var PostQueueAdapter = new OracleSafeAdapter(cmdText, Connection)) {
-				OracleRunner.Fill(PostQueueAdapter, queueTable);
+			using (var queueAdapter = new OracleSafeAdapter(cmdText, Connection)) {
+				OracleRunner.Fill(queueAdapter, queueTable);
 			}
 
 			using (var objectFormatter = new PostObjectV30Formatter()) {

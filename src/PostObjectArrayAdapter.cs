@@ -81,9 +81,9 @@ namespace Britevex.Post
 					string objectType = GetKeyValueFromID(0);
 					string objectId = row["ObjID"].ToString();
 
-					var newPost = new Britevex.Core.ZentemexObject(objectType, objectId);
+					var deleteId = new Britevex.Core.ZentemexObject(objectType, objectId);
 
-					using (PostObject deletePost = new PostObject(Factory, newPost))
+					using (PostObject deletePost = new PostObject(Factory, deleteId))
 					{
 						deletePost.Info = Owner.Info.Copy();
 						// The filter is cleared so that the delete object does not carry the
@@ -91,12 +91,12 @@ namespace Britevex.Post
 						deletePost.Info.ParamStr = "";
 						deletePost.Info.Action = PostAction.Delete;
 
-						PostObjectAdapter cmd = PostObjectAdapterFactory.CreateAdapter(Factory, deletePost);
+						PostObjectAdapter deleteAdapter = PostObjectAdapterFactory.CreateAdapter(Factory, deletePost);
 
 						// lock сохраняемый объект
                         using (var deleteLock = new LockObject(connection, deletePost.Id))
 						{
-							cmd.WriteObject(connection, originalByType);
+							deleteAdapter.WriteObject(connection, originalByType);
 						}
 					}
 				}

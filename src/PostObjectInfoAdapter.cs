@@ -62,17 +62,17 @@ namespace Britevex.Post
 							command.Parameters.Add(key, OracleDbType.Varchar2).Value = post.Info.ParamsDictionary[key];
 					}
 					command.ExecuteNonQuery();
-					using (Oracle.ManagedDataAccess.Types.OracleRefCursor reader = (Oracle.ManagedDataAccess.Types.OracleRefCursor)parameter.Value)
+					using (Oracle.ManagedDataAccess.Types.OracleRefCursor cursor = (Oracle.ManagedDataAccess.Types.OracleRefCursor)parameter.Value)
 					{
-						using (OracleSafeReader readCmd = OracleRunner.ExecuteSafeReader(reader.GetDataReader(), command))
+						using (OracleSafeReader reader = OracleRunner.ExecuteSafeReader(cursor.GetDataReader(), command))
 						{
 							DataTable dataTable = post.Content.Tables[0];
-							while (readCmd.Read())
+							while (reader.Read())
 							{
 								DataRow dataRow = dataTable.NewRow();
 								foreach (DataColumn column in dataTable.Columns)
 								{
-									object value = readCmd.GetValue(column.ColumnName);
+									object value = reader.GetValue(column.ColumnName);
 									if (column.ColumnName.Equals("AltName1", StringComparison.InvariantCultureIgnoreCase) ||
 										column.ColumnName.Equals("AltName2", StringComparison.InvariantCultureIgnoreCase))
 									{

@@ -18,14 +18,14 @@ namespace Britevex.Post
     public class PostObjectOneFieldKeyAdapter : PostObjectAdapter
     {
         // Разделитель ключей в конкатенированном id объектов
-        private char sSeparatorID = '\t';
+        private char separatorID = '\t';
         /// <summary>
         /// Separator between key parts in the composite object id; the constructor sets it to tab.
         /// </summary>
         protected char SeparatorID
         {
-            set { sSeparatorID = value; }
-            get { return sSeparatorID; }
+            set { separatorID = value; }
+            get { return separatorID; }
         }
 
         public PostObjectOneFieldKeyAdapter(PostObjectSchemeFactory factory, PostObject owner)
@@ -33,7 +33,7 @@ namespace Britevex.Post
         {
             // The separator is set before LoadArrayID because the split depends on it.
             SeparatorID = '\t';
-            sArrayID = new ArrayList();
+            arrayID = new ArrayList();
             LoadArrayID();
             // Throws when the scheme has no tables, so an unknown object type fails while the
             // adapter is being built.
@@ -46,7 +46,7 @@ namespace Britevex.Post
         /// <returns></returns>
         protected int GetArrayIDCount()
         {
-            return sArrayID.Count;
+            return arrayID.Count;
         }
 
         /// <summary>
@@ -56,16 +56,16 @@ namespace Britevex.Post
         {
             // Splits on every separator, e.g. "A\tB\t" gives "A", "B", "". An id without a
             // separator gives one element, and an empty id gives one empty element.
-            sArrayID.Clear();
+            arrayID.Clear();
             string strID = Owner.Id.ObjectId;
             int nPos = strID.IndexOf(SeparatorID);
             while (nPos >= 0)
             {
-                sArrayID.Add(strID.Substring(0, nPos));
+                arrayID.Add(strID.Substring(0, nPos));
                 strID = strID.Substring(nPos + 1);
                 nPos = strID.IndexOf(SeparatorID);
             }
-            sArrayID.Add(strID);
+            arrayID.Add(strID);
         }
 
         /// <summary>
@@ -77,9 +77,9 @@ namespace Britevex.Post
         {
             // Only indexes past the end are reported here; a negative index fails inside the
             // ArrayList indexer.
-            if (idx > sArrayID.Count - 1)
+            if (idx > arrayID.Count - 1)
                 throw new InternalException("Запрашиваемого значения поля [" + idx.ToString() + "] нет в массиве полей составного идентификатора объекта " + Owner.Id.ObjectId);
-            return sArrayID[idx].ToString();
+            return arrayID[idx].ToString();
         }
 
         public int PKColumnsCountForBaseTable
@@ -111,7 +111,7 @@ namespace Britevex.Post
             }
         }
 
-        private ArrayList sArrayID;
+        private ArrayList arrayID;
         private int _PKColumnsCountForBaseTable;
 
         /// <summary>

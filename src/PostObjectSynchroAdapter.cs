@@ -320,7 +320,7 @@ namespace Britevex.Post
 					int remoteDb = reader.GetInt("REMOTEDB");
 					string objType = reader.GetString("OBJTYPE");
 					int state = reader.GetInt("STATE");
-					string parentProccessId = reader.GetString("PARENTPROCESSID");
+					string parentProcessId = reader.GetString("PARENTPROCESSID");
 					string parentProcessType = reader.GetString("PARENTPROCESSTYPE");
 					// The remote database and object type stored for the process must match the
 					// header, so an answer from another database or for another type cannot change
@@ -345,18 +345,18 @@ namespace Britevex.Post
 								// comparison results.
 								case "SYT":
 								case "SYR":
-									if (String.IsNullOrEmpty(parentProccessId))
+									if (String.IsNullOrEmpty(parentProcessId))
 										throw new BaseException(String.Format(CultureInfo.InvariantCulture, "Некорректный процесс синхронизации «{0}» [no parent], с которым связан принимаемый объект", synchroHeader.ProcessId));
 									if (!String.Equals(parentProcessType, "SYCP"))
 										throw new BaseException(String.Format(CultureInfo.InvariantCulture, "Некорректный процесс синхронизации «{0}» [parent type not SYCP], с которым связан принимаемый объект", synchroHeader.ProcessId));
 									int parentId;
-									if (!Int32.TryParse(parentProccessId, out parentId))
+									if (!Int32.TryParse(parentProcessId, out parentId))
 										throw new BaseException(String.Format(CultureInfo.InvariantCulture, "Некорректный процесс синхронизации «{0}» [parent id], с которым связан принимаемый объект", synchroHeader.ProcessId));
 									return parentId;
 								default:
 									// The remaining types must have no parent; zero is returned as
 									// the no-parent marker.
-									if (!String.IsNullOrEmpty(parentProccessId))
+									if (!String.IsNullOrEmpty(parentProcessId))
 										throw new BaseException(String.Format(CultureInfo.InvariantCulture, "Некорректный процесс синхронизации «{0}» [unexpected parent], с которым связан принимаемый объект", synchroHeader.ProcessId));
 									return 0;
 							}
@@ -749,10 +749,10 @@ namespace Britevex.Post
 				OracleDecimal result = DoPostObject(synchroHeader.RemoteDb, "SY", synchroHeader.ObjectId, 5522, synchroHeader.Condition, "Ответ на запрос синхронизации БД");
 				if (result.IsNull)
 					throw new BaseException("Ошибка постановки в очередь ответа на запрос синхронизации БД");
-				string checkCommandText = String.Format("Insert into Supermag.SMPostQueueLink(EnqSeq,ObjType,ObjID) values({0},{1},:pObjID)", Safe.ToSqlNumber(result.Value), Safe.ToSqlString(synchroHeader.ObjectType));
-				using (OracleSafeCommand checkCommand = Connection.CreateCommand(checkCommandText))
+				string postQueueLinkCommandText = String.Format("Insert into Supermag.SMPostQueueLink(EnqSeq,ObjType,ObjID) values({0},{1},:pObjID)", Safe.ToSqlNumber(result.Value), Safe.ToSqlString(synchroHeader.ObjectType));
+				using (OracleSafeCommand postQueueLinkCommand = Connection.CreateCommand(postQueueLinkCommandText))
 				{
-					OracleSafeParameter parentObjIdParam = checkCommand.Parameters.Add("pObjID", OracleDbType.Varchar2);
+					OracleSafeParameter objIdParam = postQueueLinkCommand.Parameters.Add("pObjID", OracleDbType.Varchar2);
 					for (int rowNumber = 0; rowNumber < newHashTable.Rows.Count; rowNumber++)
 					{
 						string objectId = newHashTable.Rows[rowNumber]["OBJID"].ToString();
@@ -764,8 +764,8 @@ namespace Britevex.Post
 						// regardless, so it is never deleted below.
 						if (objectHash.Equals(dataHash, StringComparison.OrdinalIgnoreCase))
 						{
-							parentObjIdParam.Value = objectId;
-							checkCommand.ExecuteNonQuery();
+							objIdParam.Value = objectId;
+							postQueueLinkCommand.ExecuteNonQuery();
 						}
 					}
 				}
@@ -1089,10 +1089,10 @@ namespace Britevex.Post
 				OracleDecimal result = DoPostObject(synchroHeader.RemoteDb, "SY", synchroHeader.ObjectId, 5533, synchroHeader.Condition, "Ответ на запрос синхронизации БД");
 				if (result.IsNull)
 					throw new BaseException("Ошибка постановки в очередь ответа на запрос синхронизации БД");
-				string checkCommandText = String.Format("Insert into Supermag.SMPostQueueLink(EnqSeq,ObjType,ObjID) values({0},{1},:pObjID)", Safe.ToSqlNumber(result.Value), Safe.ToSqlString(synchroHeader.ObjectType));
-				using (OracleSafeCommand checkCommand = Connection.CreateCommand(checkCommandText))
+				string postQueueLinkCommandText = String.Format("Insert into Supermag.SMPostQueueLink(EnqSeq,ObjType,ObjID) values({0},{1},:pObjID)", Safe.ToSqlNumber(result.Value), Safe.ToSqlString(synchroHeader.ObjectType));
+				using (OracleSafeCommand postQueueLinkCommand = Connection.CreateCommand(postQueueLinkCommandText))
 				{
-					checkCommand.Parameters.Add("pObjID", OracleDbType.Varchar2);
+					postQueueLinkCommand.Parameters.Add("pObjID", OracleDbType.Varchar2);
 					for (int rowNumber = 0; rowNumber < newHashTable.Rows.Count; rowNumber++)
 					{
 						string objectId = newHashTable.Rows[rowNumber]["OBJID"].ToString();
@@ -1111,8 +1111,8 @@ namespace Britevex.Post
 							if (!objectHash.Equals(dataHash, StringComparison.OrdinalIgnoreCase))
 								continue;
 						}
-						checkCommand.Parameters[0].Value = objectId;
-						checkCommand.ExecuteNonQuery();
+						postQueueLinkCommand.Parameters[0].Value = objectId;
+						postQueueLinkCommand.ExecuteNonQuery();
 					}
 				}
 			}
@@ -1293,8 +1293,8 @@ namespace Britevex.Post
 						processSYTFquery.CreateQuery(GetSynchroHeader());
 						break;
 					case 5566:
-						SynchroProcessSYTF processORTanswer = new SynchroProcessSYTF(connection, Factory);
-						processORTanswer.CreateAnswer(Owner.Info.QueueId);
+						SynchroProcessSYTF processSYTFanswer = new SynchroProcessSYTF(connection, Factory);
+						processSYTFanswer.CreateAnswer(Owner.Info.QueueId);
 						break;
 					case 2299:
 						SynchroProcessSYR processSYRquery = new SynchroProcessSYR(connection, Factory);
@@ -1386,8 +1386,8 @@ namespace Britevex.Post
 					}
 					break;
 				case 5566:
-					SynchroProcessSYTF processORTanswer = new SynchroProcessSYTF(connection, Factory);
-					processORTanswer.WriteAnswer(ReadNewHashTable(), GetSynchroHeader());
+					SynchroProcessSYTF processSYTFanswer = new SynchroProcessSYTF(connection, Factory);
+					processSYTFanswer.WriteAnswer(ReadNewHashTable(), GetSynchroHeader());
 					break;
 				case 2299:
 					using (OracleSafeTransaction transaction = new OracleSafeTransaction(connection))

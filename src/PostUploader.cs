@@ -366,7 +366,7 @@ namespace Britevex.Post
                     try
                     {
                         if (locker.HasErrors)                        
-                            locker.HandleErrrors(delegate(LockMultiObjectException x)
+                            locker.HandleErrors(delegate(LockMultiObjectException x)
                             {
                                 xHandler.HandleException(x, x.Id, null);
                             });

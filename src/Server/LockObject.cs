@@ -77,7 +77,7 @@ namespace Britevex.Server
             get { return failedObjects; }
         }
 
-        public void HandleErrrors(Action<LockMultiObjectException> handler)
+        public void HandleErrors(Action<LockMultiObjectException> handler)
         {
             foreach (LockMultiObjectException error in failedObjects.Values)
                 handler(error);

@@ -47,7 +47,7 @@ namespace Britevex.Post
 			return Database;
 		}
 
-		public new void Initialize(IOracleDatabase connection, int targetSMPostLocation, ISmPostSessionParams sessionParameters)
+		public void Initialize(IOracleDatabase connection, int targetSMPostLocation, ISmPostSessionParams sessionParameters)
 		{
 			targetDBId = targetSMPostLocation;
 			InitializeBase(connection, sessionParameters);

@@ -86,8 +86,7 @@ namespace Britevex.Post
 		/// <returns>true - данные объекта прочитаны, false - объект не найден</returns>
 		public bool ReadObject(OracleTransConn connection)
 		{
-			bool resultReadObject = ReadObject(connection, owner);
-			return resultReadObject;
+			return ReadObject(connection, owner);
 		}
 		
 		public static bool IsGroupingObject(PostObjectSchemeFactory factory, string objectType)
@@ -906,15 +905,13 @@ namespace Britevex.Post
 		protected virtual OracleSafeCommand GetSelectCommand(OracleTransConn connection, PostObjectTable table)
 		{
 			string statement = GetSelectStatement(table) + GetWhereStatement(table);
-			OracleSafeCommand command = connection.CreateCommand(statement);
-			return command;
+			return connection.CreateCommand(statement);
 		}
 		
 		protected virtual OracleSafeCommand GetSelectGroupCommand(OracleTransConn connection, PostObjectTable table, ICollection<string> objectIds)
 		{
 			string statement = GetSelectStatement(table) + GetWhereGroupStatement(table, objectIds);
-			OracleSafeCommand command = connection.CreateCommand(statement);
-			return command;
+			return connection.CreateCommand(statement);
 		}
 		
 		/// <summary>

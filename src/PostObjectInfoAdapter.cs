@@ -50,8 +50,7 @@ namespace Britevex.Post
 				using (OracleSafeCommand command = connection.CreateCommand("Supermag." + post.Id.ObjectId))
 				{
 					command.CommandType = CommandType.StoredProcedure;
-					OracleSafeParameter parameter;
-					parameter = new OracleSafeParameter("pResult", OracleDbType.RefCursor);
+					OracleSafeParameter parameter = new OracleSafeParameter("pResult", OracleDbType.RefCursor);
 					parameter.Direction = System.Data.ParameterDirection.ReturnValue;
 					command.Parameters.Add(parameter);
 					// Every request parameter is passed as a Varchar2 bound by name, so keys must
@@ -80,8 +79,7 @@ namespace Britevex.Post
 										// UTF-16 text before storing.
 										if (value is byte[])
 										{
-											string alternativeName = System.Text.Encoding.Unicode.GetString((byte[])value);
-											value = alternativeName;
+											value = System.Text.Encoding.Unicode.GetString((byte[])value);
 										}
 									}
 									dataRow[column] = value;

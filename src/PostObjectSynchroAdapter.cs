@@ -428,8 +428,7 @@ namespace Britevex.Post
 
 			private string ComputeDataHash(PostObject postObject)
 			{
-				PostObjectDataHash hashComputer = new PostObjectDataHash(postObject);
-				return hashComputer.ToString();
+				return new PostObjectDataHash(postObject).ToString();
 			}
 
 			private bool ReadPostObject(PostObject postObject)
@@ -659,8 +658,7 @@ namespace Britevex.Post
 					Safe.ToSqlNumber(4));
 				decimal? result = OracleRunner.ExecuteScalar<decimal?>(checkCommandText, Connection);
 				// A null count is treated as not complete; only an exact zero passes.
-				bool check = result.HasValue && result.Value == 0;
-				return check;
+				return result.HasValue && result.Value == 0;
 			}
 
 			private void DeleteObjectsSYT(SynchroHeader synchroHeader, int parentId)
@@ -823,8 +821,7 @@ namespace Britevex.Post
 					Safe.ToSqlNumber(2),
 					Safe.ToSqlNumber(4));
 				decimal? result = OracleRunner.ExecuteScalar<decimal?>(checkCommandText, Connection);
-				bool check = result.HasValue && result.Value == 0;
-				return check;
+				return result.HasValue && result.Value == 0;
 			}
 
 			private void WriteSynchroResultSYRF(DataTable newHashTable, int processId)
@@ -1168,8 +1165,7 @@ namespace Britevex.Post
 					Safe.ToSqlString("SYR"), 
 					Safe.ToSqlNumber(0));
 				decimal? result = OracleRunner.ExecuteScalar<decimal?>(checkCommandText, Connection);
-				bool check = result.HasValue && result.Value == 0;
-				return check;
+				return result.HasValue && result.Value == 0;
 			}
 
 			private void WriteSynchroResultSYR(DataTable newHashTable, int processId)

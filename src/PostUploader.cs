@@ -610,8 +610,7 @@ namespace Britevex.Post
             using (var formatter = new PostObjectV30Formatter())
             {
                 formatter.VirtualPackageReader = reader;
-                var post = formatter.Deserialize(Factory, id, realFillData);
-                return post;
+                return formatter.Deserialize(Factory, id, realFillData);
             }
         }
 

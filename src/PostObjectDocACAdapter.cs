@@ -41,7 +41,7 @@ namespace Britevex.Post
 				// A Delete action sends state -1, its content is not read; any other action takes
 				// DocState from the first SMDOCUMENTS row.
 				if (Owner.Info.Action == PostAction.Delete)
-					state = (-1).ToString();
+					state = DOCSTATE_INVALID.ToString();
 				else
 					state = Owner.Content.Tables["SMDOCUMENTS"].Rows[0]["DocState"].ToString();
 

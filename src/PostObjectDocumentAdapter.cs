@@ -353,7 +353,7 @@ namespace Britevex.Post
                     case (int)Objects.PostObjectHandling.UD:
                         if (Owner.Id.ObjectType == "OR")
                         {
-                            Type t = Type.GetTypeFromCLSID(new Guid("9711444C-E87A-4cf1-8560-18E6466F5B02"));
+                            Type t = Type.GetTypeFromCLSID(new Guid(ProcessAdapterClassGuids.ProcessDLVRGuid));
                             pp = (IPostProcess)Activator.CreateInstance(t);
                             pp.BeginProcessDoc(transaction, Owner);
                         }

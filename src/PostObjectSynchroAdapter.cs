@@ -389,14 +389,14 @@ namespace Britevex.Post
 				// items that have a matching parent row are touched, so the subquery never yields
 				// null for the updated rows.
 				string updateCommandText = String.Format("Update Supermag.SMPostSynchroItems I set Result=(select decode(PI.Result, {0}, {1}, {2}, {3}, {4}, {5}, PI.Result) from Supermag.SMPostSynchroItems PI where PI.ProcessID={6} and PI.ProcessType={9} and PI.ObjID=I.ObjID) where I.Result={7} and exists (select * from Supermag.SMPostSynchroItems PI where PI.ProcessID={6} and PI.ProcessType={9} and PI.ObjID=I.ObjID) and I.ProcessID={8} and I.ProcessType={10}", 
-					Safe.ToSqlNumber(3),
+					Safe.ToSqlNumber((int)PostSynchroCompare.Miss),
 					Safe.ToSqlNumber(6),
-					Safe.ToSqlNumber(4), 
+					Safe.ToSqlNumber((int)PostSynchroCompare.Exist), 
 					Safe.ToSqlNumber(7), 
-					Safe.ToSqlNumber(2), 
+					Safe.ToSqlNumber((int)PostSynchroCompare.Different), 
 					Safe.ToSqlNumber(5), 
 					Safe.ToSqlString(parentId.ToString()), 
-					Safe.ToSqlNumber(0), 
+					Safe.ToSqlNumber((int)PostSynchroCompare.NotDefined), 
 					Safe.ToSqlString(synchroId.ToString()),
 					Safe.ToSqlString("SYCP"),
 					Safe.ToSqlString(processType));
@@ -568,7 +568,7 @@ namespace Britevex.Post
 				string sqlCommand = String.Format(CultureInfo.InvariantCulture, "Insert into Supermag.TTPostObjHash(ObjID) select I.ObjID from Supermag.SMPostSynchroItems I where I.ProcessID={0} and I.ProcessType={1} and exists (select * from Supermag.SMProcess P, Supermag.SMPostSynchroItems PI where PI.ProcessID=P.ParentProcessID and PI.ProcessType=P.ParentProcessType and P.ProcessID=I.ProcessID and P.ProcessType=I.ProcessType and PI.ObjID=I.ObjID and PI.Result<>{2})", 
 					Safe.ToSqlNumber(synchroHeader.ProcessId),
 					Safe.ToSqlString("SYT"),
-					Safe.ToSqlNumber(4));
+					Safe.ToSqlNumber((int)PostSynchroCompare.Exist));
 				OracleRunner.ExecuteNonQuery(sqlCommand, Connection);
 				SetSynchroProcessState(synchroHeader, PostSynchroState.Ready, "SYT");
 			}
@@ -652,10 +652,10 @@ namespace Britevex.Post
 				string checkCommandText = String.Format(CultureInfo.InvariantCulture, "Select count(*) from Supermag.SMPostSynchroItems C where C.ProcessID={0} and C.ProcessType={1} and C.Result={2} and not exists (select * from Supermag.SMPostSynchroItems P where P.ProcessID={3} and P.ProcessType={4} and C.ObjID=P.ObjID and P.Result={5})",
 					Safe.ToSqlString(synchroId.ToString()),
 					Safe.ToSqlString("SYT"),
-					Safe.ToSqlNumber(0),
+					Safe.ToSqlNumber((int)PostSynchroCompare.NotDefined),
 					Safe.ToSqlString(parentId.ToString()),
 					Safe.ToSqlString("SYCP"),
-					Safe.ToSqlNumber(4));
+					Safe.ToSqlNumber((int)PostSynchroCompare.Exist));
 				decimal? result = OracleRunner.ExecuteScalar<decimal?>(checkCommandText, Connection);
 				// A null count is treated as not complete; only an exact zero passes.
 				return result.HasValue && result.Value == 0;
@@ -668,10 +668,10 @@ namespace Britevex.Post
 				string sqlCommandText = String.Format(CultureInfo.InvariantCulture, "Select C.ObjID from Supermag.SMPostSynchroItems C, Supermag.SMPostSynchroItems P where P.ProcessID={0} and P.ProcessType={1} and P.Result={2} and C.ProcessID={3} and C.ProcessType={4} and C.Result={5} and C.ObjID = P.ObjID",
 					Safe.ToSqlString(parentId.ToString()),
 					Safe.ToSqlString("SYCP"),
-					Safe.ToSqlNumber(4),
+					Safe.ToSqlNumber((int)PostSynchroCompare.Exist),
 					Safe.ToSqlString(synchroHeader.ProcessId.ToString()),
 					Safe.ToSqlString("SYT"),
-					Safe.ToSqlNumber(0));
+					Safe.ToSqlNumber((int)PostSynchroCompare.NotDefined));
 				List<string> deletingObjectIds = new List<string>();
 				using (OracleSafeReader deletingObjectsReader = OracleRunner.ExecuteSafeReader(sqlCommandText, Connection))
 				{
@@ -818,8 +818,8 @@ namespace Britevex.Post
 				string checkCommandText = String.Format(CultureInfo.InvariantCulture, "Select count(*) from dual where exists ( select * from Supermag.SMPostSynchroItems C where C.ProcessID={0} and C.ProcessType={1} and C.Result not in ({2},{3}))",
 					Safe.ToSqlString(processId.ToString()),
 					Safe.ToSqlString("SYRF"),
-					Safe.ToSqlNumber(2),
-					Safe.ToSqlNumber(4));
+					Safe.ToSqlNumber((int)PostSynchroCompare.Different),
+					Safe.ToSqlNumber((int)PostSynchroCompare.Exist));
 				decimal? result = OracleRunner.ExecuteScalar<decimal?>(checkCommandText, Connection);
 				return result.HasValue && result.Value == 0;
 			}
@@ -831,9 +831,9 @@ namespace Britevex.Post
 				string insertCommandText = String.Format(CultureInfo.InvariantCulture, "Insert into Supermag.SMPostSynchroItems(ProcessID, ProcessType, ObjID, Result) values({0}, {1}, :pObjID, {2})", 
 					Safe.ToSqlNumber(processId),
 					Safe.ToSqlString("SYRF"),
-					Safe.ToSqlNumber(4));
+					Safe.ToSqlNumber((int)PostSynchroCompare.Exist));
 				string updateCommandText = String.Format(CultureInfo.InvariantCulture, "Update Supermag.SMPostSynchroItems set Result={0} where ProcessID={1} and ProcessType={2} and ObjID=:pObjID",
-					Safe.ToSqlNumber(2),
+					Safe.ToSqlNumber((int)PostSynchroCompare.Different),
 					Safe.ToSqlString(processId.ToString()),
 					Safe.ToSqlString("SYRF"));
 				IDictionary<string, object> synchroObjects = ReadSynchroItems("SYRF", processId);
@@ -860,7 +860,7 @@ namespace Britevex.Post
 				// Items still at Result 0 after the received rows are applied were not in the
 				// answer and are set to 5.
 				string updateOutOfScriptCommandText = String.Format(CultureInfo.InvariantCulture, "Update Supermag.SMPostSynchroItems set Result={0} where ProcessID={1} and ProcessType={2} and Result={3}",
-					Safe.ToSqlNumber(5), Safe.ToSqlString(processId.ToString()), Safe.ToSqlString("SYRF"), Safe.ToSqlNumber(0));
+					Safe.ToSqlNumber(5), Safe.ToSqlString(processId.ToString()), Safe.ToSqlString("SYRF"), Safe.ToSqlNumber((int)PostSynchroCompare.NotDefined));
 				OracleRunner.ExecuteNonQuery(updateOutOfScriptCommandText, Connection);
 			}
 
@@ -916,7 +916,7 @@ namespace Britevex.Post
 				string sqlCommand = String.Format(CultureInfo.InvariantCulture, "Insert into Supermag.SMPostSynchroItems(ProcessID, ProcessType, ObjID, Result) select {0}, {1}, ObjID, {2} from Supermag.TTPostObjHash", 
 					Safe.ToSqlString(synchroHeader.ProcessId.ToString()),
 					Safe.ToSqlString("SYRF"),
-					Safe.ToSqlNumber(0));
+					Safe.ToSqlNumber((int)PostSynchroCompare.NotDefined));
 				OracleRunner.ExecuteNonQuery(sqlCommand, Connection);
 			}
 			#endregion
@@ -1163,7 +1163,7 @@ namespace Britevex.Post
 				string checkCommandText = String.Format(CultureInfo.InvariantCulture, "Select count(*) from Supermag.SMPostSynchroItems C where C.ProcessID={0} and C.ProcessType={1} and C.Result={2}",
 					Safe.ToSqlString(synchroId.ToString()), 
 					Safe.ToSqlString("SYR"), 
-					Safe.ToSqlNumber(0));
+					Safe.ToSqlNumber((int)PostSynchroCompare.NotDefined));
 				decimal? result = OracleRunner.ExecuteScalar<decimal?>(checkCommandText, Connection);
 				return result.HasValue && result.Value == 0;
 			}
@@ -1206,7 +1206,7 @@ namespace Britevex.Post
 				string fillCommandText = String.Format("Insert into Supermag.TTPostObjHash(ObjID) select I.ObjID from Supermag.SMPostSynchroItems I, Supermag.SMProcess P, Supermag.SMPostSynchroItems C where P.ProcessID={0} and P.ProcessType={1} and I.ProcessID=P.ParentProcessID and I.ProcessType=P.ParentProcessType and I.Result={2} and C.ProcessID=P.ProcessID and C.ProcessType=P.ProcessType and C.ObjID=I.ObjID",
 					Safe.ToSqlString(processId.ToString()),
 					Safe.ToSqlString("SYR"),
-					Safe.ToSqlNumber(3));
+					Safe.ToSqlNumber((int)PostSynchroCompare.Miss));
 				OracleRunner.ExecuteNonQuery(fillCommandText, Connection);
 			}
 
@@ -1217,7 +1217,7 @@ namespace Britevex.Post
 				string selectCommandText = String.Format("Select I.ObjID from Supermag.SMPostSynchroItems I, Supermag.SMProcess P, Supermag.SMPostSynchroItems C where P.ProcessID={0} and P.ProcessType={1} and I.ProcessID=P.ParentProcessID and I.ProcessType=P.ParentProcessType and I.Result<>{2} and C.ProcessID=P.ProcessID and C.ProcessType=P.ProcessType and C.ObjID=I.ObjID",
 					Safe.ToSqlString(processId.ToString()),
 					Safe.ToSqlString("SYR"),
-					Safe.ToSqlNumber(3));
+					Safe.ToSqlNumber((int)PostSynchroCompare.Miss));
 				using (OracleSafeReader objectReader = OracleRunner.ExecuteSafeReader(selectCommandText, Connection))
 				{
 					while (objectReader.Read())
